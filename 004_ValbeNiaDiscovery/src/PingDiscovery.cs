@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
+using ValbeNia.Monitors;
 
 namespace ValbeNia.Discovery;
 
@@ -109,7 +110,7 @@ public class PingDiscovery : INetworkDiscovery
                                 device.MacAddress = GetMacFromArpCache(ip);
                                 if (!string.IsNullOrEmpty(device.MacAddress))
                                 {
-                                    device.Vendor = MacVendorLookup.GetVendor(device.MacAddress);
+                                    device.Vendor = MacOuiLookup.GetVendor(device.MacAddress);
                                 }
                             }
                             catch { }

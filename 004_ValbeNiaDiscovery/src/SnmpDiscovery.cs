@@ -533,7 +533,7 @@ public class SnmpDiscovery : INetworkDiscovery
 
         // Mitel/Shoretel (1.3.6.1.4.1.1991.*)
         if (objectId.StartsWith("1.3.6.1.4.1.1991."))
-            return DeviceType.Voip;
+            return DeviceType.VoipPhone;
 
         // Generic detection based on description
         if (descr.Contains("switch")) return DeviceType.NetworkSwitch;
@@ -550,8 +550,8 @@ public class SnmpDiscovery : INetworkDiscovery
             return descr.Contains("server") ? DeviceType.Server : DeviceType.Workstation;
         if (descr.Contains("linux")) return DeviceType.Server;
         if (descr.Contains("printer") || descr.Contains("mfp")) return DeviceType.Printer;
-        if (descr.Contains("ups") || descr.Contains("apc") || descr.Contains("eaton")) return DeviceType.UPS;
-        if (descr.Contains("nas") || descr.Contains("synology") || descr.Contains("qnap")) return DeviceType.NAS;
+        if (descr.Contains("ups") || descr.Contains("apc") || descr.Contains("eaton")) return DeviceType.Ups;
+        if (descr.Contains("nas") || descr.Contains("synology") || descr.Contains("qnap")) return DeviceType.Storage;
         if (descr.Contains("vmware") || descr.Contains("esxi")) return DeviceType.Hypervisor;
 
         // Unknown is returned when neither the object ID nor the description matched.

@@ -166,7 +166,7 @@ public static class MacOuiLookup
     /// Returns the mapped device type and vendor if found.
     /// Accepts formats: "AA:BB:CC:DD:EE:FF", "AA-BB-CC-DD-EE-FF", "AABBCCDDEEFF"
     /// </summary>
-    public static (ConnectedDeviceType Type, string Vendor)? Classify(string macAddress)
+    public static (ConnectedDeviceType deviceType, string vendor)? Classify(string macAddress)
     {
         // Null, empty or whitespace-only input returns null rather than throwing, so callers can
         // pass unparsed neighbour-table fields directly.

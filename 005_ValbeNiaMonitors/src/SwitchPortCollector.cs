@@ -439,10 +439,10 @@ public class SwitchPortCollector
                     {
                         1 => PoeStatus.Disabled,
                         2 => PoeStatus.Searching,
-                        3 => PoeStatus.Delivering,
+                        3 => PoeStatus.DeliveringPower,
                         4 => PoeStatus.Fault,
-                        5 => PoeStatus.Testing,
-                        6 => PoeStatus.Unknown,
+                        5 => PoeStatus.Test,
+                        6 => PoeStatus.OtherFault,
                         _ => PoeStatus.Disabled
                     };
 
@@ -960,7 +960,7 @@ public class SwitchPortCollector
                     {
                         var classification = MacOuiLookup.Classify(mac);
                         if (classification.HasValue &&
-                            (classification.Value.deviceType == ConnectedDeviceType.VoIPPhone ||
+                            (classification.Value.deviceType == ConnectedDeviceType.Phone ||
                              classification.Value.deviceType == ConnectedDeviceType.Camera))
                         {
                             if (!hasLldpInfo)
@@ -1440,9 +1440,9 @@ public class SwitchPortCollector
         // The order matters. "qsfp" contains "sfp" and "sfp+" contains "sfp", so the wider types
         // are checked first. Note that "10g" also matches "100g", which is why 100G is tested in
         // the line before.
-        if (combined.Contains("qsfp") || combined.Contains("40g") || combined.Contains("100g")) return PortMediaType.Fiber40G;
-        if (combined.Contains("sfp+") || combined.Contains("10g")) return PortMediaType.Fiber10G;
-        if (combined.Contains("sfp") || combined.Contains("fiber") || combined.Contains("1000base-x")) return PortMediaType.Fiber1G;
+        if (combined.Contains("qsfp") || combined.Contains("40g") || combined.Contains("100g")) return PortMediaType.Qsfp;
+        if (combined.Contains("sfp+") || combined.Contains("10g")) return PortMediaType.SfpPlusFiber;
+        if (combined.Contains("sfp") || combined.Contains("fiber") || combined.Contains("1000base-x")) return PortMediaType.SfpFiber;
         return PortMediaType.Copper;
     }
 
@@ -1546,8 +1546,8 @@ public class SwitchPortCollector
     {
         // The order sets priority. A device advertising both Telephone and Bridge is classed as a
         // phone, and Router outranks Bridge.
-        if (caps.Contains("Telephone")) return ConnectedDeviceType.VoIPPhone;
-        if (caps.Contains("WLAN AP")) return ConnectedDeviceType.HomeAccessPoint;
+        if (caps.Contains("Telephone")) return ConnectedDeviceType.Phone;
+        if (caps.Contains("WLAN AP")) return ConnectedDeviceType.AccessPoint;
         if (caps.Contains("Router")) return ConnectedDeviceType.Router;
         if (caps.Contains("Bridge")) return ConnectedDeviceType.Switch;
 
@@ -1557,7 +1557,7 @@ public class SwitchPortCollector
             var desc = sysDesc.ToLowerInvariant();
             if (desc.Contains("server") || desc.Contains("linux"))
                 return ConnectedDeviceType.Server;
-            return ConnectedDeviceType.Computer;
+            return ConnectedDeviceType.Workstation;
         }
 
         return ClassifyFromDescription(sysDesc, "");
@@ -1577,7 +1577,7 @@ public class SwitchPortCollector
             combined.Contains("yealink") || combined.Contains("grandstream") || combined.Contains("avaya") ||
             combined.Contains("mitel") || combined.Contains("fanvil") || combined.Contains("snom") ||
             combined.Contains("cisco ip phone") || combined.Contains("cp-") || combined.Contains("voip"))
-            return ConnectedDeviceType.VoIPPhone;
+            return ConnectedDeviceType.Phone;
 
         // Access points — UniFi, Meraki, HP Aruba, TP-Link EAP, Netgear ProSafe,
         // Netgear Orbi, SonicWall, D-Link DAP, Ruckus, Linksys, Buffalo, Asus
@@ -1593,7 +1593,7 @@ public class SwitchPortCollector
             combined.Contains("eap") || combined.Contains("tp-link eap") ||
             combined.Contains("engenius") || combined.Contains("cambium") || combined.Contains("fortap") ||
             combined.Contains("forti ap") || combined.Contains("wlan"))
-            return ConnectedDeviceType.HomeAccessPoint;
+            return ConnectedDeviceType.AccessPoint;
 
         // Switches — Cisco, HP ProCurve/Aruba, Dell, Netgear ProSafe switch, Ubiquiti switch, Brocade
         if (combined.Contains("switch") || combined.Contains("catalyst") ||
@@ -1633,7 +1633,7 @@ public class SwitchPortCollector
         if (combined.Contains("ups") || combined.Contains("apc") ||
             combined.Contains("cyberpower") || combined.Contains("eaton") ||
             combined.Contains("tripp lite") || combined.Contains("liebert"))
-            return ConnectedDeviceType.UPS;
+            return ConnectedDeviceType.Ups;
 
         // Servers — VMware, Dell PowerEdge, HP ProLiant, Supermicro
         if (combined.Contains("server") || combined.Contains("esxi") ||
@@ -1644,7 +1644,7 @@ public class SwitchPortCollector
 
         // Workstations — Windows, macOS desktops/laptops
         if (combined.Contains("windows") || combined.Contains("macos") || combined.Contains("mac os"))
-            return ConnectedDeviceType.Computer;
+            return ConnectedDeviceType.Workstation;
 
         return ConnectedDeviceType.Unknown;
     }

@@ -66,6 +66,24 @@ public class Alert
 }
 
 /// <summary>
+/// Alerts uploaded to the portal in one request
+/// </summary>
+public class AlertsBatch
+{
+    [JsonProperty("agent_id")]
+    public string AgentId { get; set; } = string.Empty;
+
+    [JsonProperty("site_id")]
+    public int SiteId { get; set; }
+
+    [JsonProperty("sent_at")]
+    public DateTime SentAt { get; set; } = DateTime.UtcNow;
+
+    [JsonProperty("alerts")]
+    public List<Alert> Alerts { get; set; } = new();
+}
+
+/// <summary>
 /// Alert severity levels
 /// </summary>
 public enum AlertSeverity
@@ -114,7 +132,9 @@ public enum DeviceStatus
     [EnumMember(Value = "critical")]
     Critical = 4,
     [EnumMember(Value = "maintenance")]
-    Maintenance = 5
+    Maintenance = 5,
+    [EnumMember(Value = "degraded")]
+    Degraded = 6
 }
 
 /// <summary>
@@ -132,12 +152,14 @@ public enum DeviceType
     Laptop = 3,
     [EnumMember(Value = "switch")]
     Switch = 4,
+    NetworkSwitch = Switch,
     [EnumMember(Value = "router")]
     Router = 5,
     [EnumMember(Value = "firewall")]
     Firewall = 6,
     [EnumMember(Value = "wireless_ap")]
     AccessPoint = 7,
+    WirelessAP = AccessPoint,
     [EnumMember(Value = "printer")]
     Printer = 8,
     [EnumMember(Value = "voip_phone")]

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System.Linq;
+using ValbeNia.Core.Interfaces;
 
 namespace ValbeNia.Core.Models;
 
@@ -71,6 +72,27 @@ public class Device
     /// <summary>Whether monitoring is enabled</summary>
     [JsonProperty("monitoring_enabled")]
     public bool MonitoringEnabled { get; set; } = true;
+
+    /// <summary>Whether ping monitoring is enabled</summary>
+    [JsonProperty("ping_enabled")]
+    public bool PingEnabled { get; set; } = true;
+
+    /// <summary>Whether SNMP monitoring is enabled</summary>
+    [JsonProperty("snmp_enabled")]
+    public bool SnmpEnabled { get; set; }
+
+    /// <summary>SNMP community for v1/v2c</summary>
+    [JsonProperty("snmp_community")]
+    public string? SnmpCommunity { get; set; }
+
+    /// <summary>Whether WMI monitoring is enabled</summary>
+    [JsonProperty("wmi_enabled")]
+    public bool WmiEnabled { get; set; }
+
+    /// <summary>SNMP and WMI credentials sent by the portal</summary>
+    [JsonProperty("credentials")]
+    [JsonConverter(typeof(DeviceCredentialsConverter))]
+    public DeviceCredentials? Credentials { get; set; }
 
     /// <summary>SNMP credential ID</summary>
     [JsonProperty("snmp_credential_id")]

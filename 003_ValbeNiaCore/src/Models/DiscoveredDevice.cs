@@ -27,6 +27,22 @@ public class DiscoveredDevice
     [JsonProperty("device_type_hint")]
     public DeviceType DeviceTypeHint { get; set; } = DeviceType.Unknown;
 
+    /// <summary>Device type as discovery names it (same value as DeviceTypeHint)</summary>
+    [JsonIgnore]
+    public DeviceType DeviceType { get => DeviceTypeHint; set => DeviceTypeHint = value; }
+
+    /// <summary>Whether the device answered a ping</summary>
+    [JsonProperty("responds_to_ping")]
+    public bool RespondsToPing { get; set; }
+
+    /// <summary>Ping round-trip time in milliseconds</summary>
+    [JsonProperty("ping_latency_ms")]
+    public long? PingLatencyMs { get; set; }
+
+    /// <summary>Whether the device answered SNMP</summary>
+    [JsonProperty("responds_to_snmp")]
+    public bool RespondsToSnmp { get; set; }
+
     /// <summary>Open ports discovered</summary>
     [JsonProperty("open_ports")]
     public List<int>? OpenPorts { get; set; }
@@ -35,13 +51,22 @@ public class DiscoveredDevice
     [JsonProperty("sys_descr")]
     public string? SysDescr { get; set; }
 
+    [JsonIgnore]
+    public string? SnmpSysDescr { get => SysDescr; set => SysDescr = value; }
+
     /// <summary>sysObjectID from SNMP</summary>
     [JsonProperty("sys_object_id")]
     public string? SysObjectId { get; set; }
 
+    [JsonIgnore]
+    public string? SnmpSysObjectId { get => SysObjectId; set => SysObjectId = value; }
+
     /// <summary>System name from SNMP</summary>
     [JsonProperty("sys_name")]
     public string? SysName { get; set; }
+
+    [JsonIgnore]
+    public string? SnmpSysName { get => SysName; set => SysName = value; }
 
     /// <summary>Raw response data from discovery</summary>
     [JsonProperty("raw_data")]
@@ -50,6 +75,9 @@ public class DiscoveredDevice
     /// <summary>Discovery method that found this device</summary>
     [JsonIgnore]
     public DiscoveryMethod DiscoveryMethods { get; set; }
+
+    [JsonIgnore]
+    public DiscoveryMethod DiscoveryMethod { get => DiscoveryMethods; set => DiscoveryMethods = value; }
 
     /// <summary>Timestamp of discovery</summary>
     [JsonProperty("discovered_at")]
@@ -73,5 +101,27 @@ public enum DiscoveryMethod
     PortScan = 5,
     NetBios = 6,
     Wmi = 7,
+    Combined = 8,
     Manual = 99
+}
+
+/// <summary>
+/// Discovered devices uploaded to the portal in one request
+/// </summary>
+public class DiscoveryBatch
+{
+    [JsonProperty("agent_id")]
+    public string AgentId { get; set; } = string.Empty;
+
+    [JsonProperty("site_id")]
+    public int SiteId { get; set; }
+
+    [JsonProperty("subnet")]
+    public string? Subnet { get; set; }
+
+    [JsonProperty("discovered_at")]
+    public DateTime DiscoveredAt { get; set; } = DateTime.UtcNow;
+
+    [JsonProperty("devices")]
+    public List<DiscoveredDevice> Devices { get; set; } = new();
 }

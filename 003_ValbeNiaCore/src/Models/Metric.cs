@@ -39,6 +39,10 @@ public class Metric
     [JsonProperty("metric_type")]
     public string MetricType { get; set; } = string.Empty;
 
+    /// <summary>Metric name (e.g., "ping_success", "probe_memory_used")</summary>
+    [JsonProperty("metric_name")]
+    public string? MetricName { get; set; }
+
     /// <summary>Metric value</summary>
     [JsonProperty("value")]
     public double Value { get; set; }
@@ -90,4 +94,26 @@ public class Metric
     /// <summary>Timestamp when metric was collected (UTC)</summary>
     [JsonProperty("collected_at")]
     public DateTime CollectedAt { get; set; } = DateTime.UtcNow;
+
+    /// <summary>Collection time under the name the monitors use</summary>
+    [JsonIgnore]
+    public DateTime Timestamp { get => CollectedAt; set => CollectedAt = value; }
+}
+
+/// <summary>
+/// Metrics uploaded to the portal in one request
+/// </summary>
+public class MetricsBatch
+{
+    [JsonProperty("agent_id")]
+    public string AgentId { get; set; } = string.Empty;
+
+    [JsonProperty("site_id")]
+    public int SiteId { get; set; }
+
+    [JsonProperty("collected_at")]
+    public DateTime CollectedAt { get; set; } = DateTime.UtcNow;
+
+    [JsonProperty("metrics")]
+    public List<Metric> Metrics { get; set; } = new();
 }

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Net.Http; using System.Reflection; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms; using ValbeNia.Core; using ValbeNia.Core.Interfaces; using ValbeNia.Core.Models; using ValbeNia.Core.Services; using ValbeNia.Comms; using ValbeNia.Discovery; using ValbeNia.Discovery.Models; using ValbeNia.Monitors; using ValbeNia.ConfigBackup;
+using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Net.Http; using System.Reflection; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms; using ValbeNia.Core; using ValbeNia.Core.Interfaces; using ValbeNia.Core.Models; using ValbeNia.Comms; using ValbeNia.Discovery; using ValbeNia.Monitors; using ValbeNia.ConfigBackup;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -263,7 +263,7 @@ public partial class MainForm
 
         mnuDeviceContext = new ContextMenuStrip();
         var mnuTestSnmp = new ToolStripMenuItem("Test SNMP");
-        mnuTestSnmp.Click += MnuTestSnmp_Click;
+        mnuTestSnmp.Click += btnTestSnmp_Click;
         mnuDeviceContext.Items.Add(mnuTestSnmp);
         var mnuScanPorts = new ToolStripMenuItem("Scan Ports Now");
         mnuScanPorts.Click += MnuScanPortsNow_Click;

@@ -1,7 +1,6 @@
 using System.Drawing;
 using ValbeNia.Core.Configuration;
 using ValbeNia.Core.Interfaces;
-using ValbeNia.Core.MachineId;
 using ValbeNia.Comms;
 using ValbeNia.Discovery;
 using ValbeNia.Monitors;

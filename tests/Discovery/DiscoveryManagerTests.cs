@@ -1,0 +1,67 @@
+using ValbeNia.Core.Configuration;
+using ValbeNia.Core.Models;
+using ValbeNia.Discovery;
+
+namespace ValbeNia.Tests;
+
+/// <summary>
+/// Discovery as the Discovery tab runs it, on loopback only. Needs the ping/arp stand-ins of
+/// stubs/bin on PATH and snmpd on 127.0.0.1:161 (community "public").
+/// </summary>
+public class DiscoveryManagerTests
+{
+    private static DiscoveryManager NewManager(bool snmp = true) =>
+        new(new DiscoverySettings { SnmpDiscoveryEnabled = snmp }, new SnmpSettings());
+
+    [Fact]
+    public async Task LoopbackSubnetGivesEveryHostAndTheSnmpAgentDetails()
+    {
+        var percents = new List<int>();
+        var devices = await NewManager().DiscoverSubnetAsync("127.0.0.0/29", new SyncProgress(percents.Add));
+
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3", "127.0.0.4", "127.0.0.5", "127.0.0.6" },
+            devices.Select(d => d.IpAddress));
+        Assert.All(devices, d => Assert.True(d.RespondsToPing));
+        var agent = devices[0];
+        Assert.True(agent.RespondsToSnmp);
+        Assert.Equal("valbenia-test", agent.SnmpSysName);
+        Assert.Contains("Linux", agent.SnmpSysDescr);
+        Assert.NotEqual(DeviceType.Unknown, agent.DeviceType);
+        Assert.False(devices[1].RespondsToSnmp);
+        Assert.Equal(100, percents.Last());
+    }
+
+    [Fact]
+    public async Task PingOnlyWhenSnmpDiscoveryIsOff()
+    {
+        var devices = await NewManager(snmp: false).DiscoverSubnetAsync("127.0.0.0/30");
+
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, devices.Select(d => d.IpAddress));
+        Assert.All(devices, d => Assert.False(d.RespondsToSnmp));
+        Assert.All(devices, d => Assert.Equal(DiscoveryMethod.PingSweep, d.DiscoveryMethod));
+    }
+
+    [Theory]
+    [InlineData("not-a-subnet")]
+    [InlineData("127.0.0.0/31")]
+    public async Task InvalidSubnetGivesNothing(string subnet)
+    {
+        Assert.Empty(await NewManager().DiscoverSubnetAsync(subnet));
+    }
+
+    [Fact]
+    public async Task CancelledRunThrows()
+    {
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => NewManager().DiscoverSubnetAsync("127.0.0.0/29", null, cts.Token));
+    }
+
+    /// <summary>Reports on the calling thread, so every value is recorded before the run returns.</summary>
+    private sealed class SyncProgress(Action<int> report) : IProgress<int>
+    {
+        public void Report(int value) => report(value);
+    }
+}

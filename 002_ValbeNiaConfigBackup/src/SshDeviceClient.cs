@@ -243,7 +243,7 @@ public class SshDeviceClient : IDisposable
                 if (timeSinceLastData > quietPeriodMs && output.Length > 0)
                 {
                     var currentOutput = output.ToString();
-                    if (regex.IsMatch(currentOutput))
+                    if (regex.IsMatch(StripAnsiEscapes(currentOutput)))
                     {
                         return currentOutput;
                     }

@@ -53,7 +53,7 @@ public partial class MainForm : Form
 
             // deviceInPortal stays null when the portal is absent, fails, or does not list this
             // device, so Steps 2 and 3 are then skipped.
-            var deviceInPortal = portalConfig?.Devices?.FirstOrDefault(d => d.Id == device.Id);
+            var deviceInPortal = portalConfig?.Devices?.FirstOrDefault(d => d.Id.ToString() == device.Id);
 
             // Step 2: Try device-specific portal credentials
             if (deviceInPortal?.Credentials?.Snmp != null)

@@ -38,8 +38,8 @@ public partial class MainForm
         _monitoringManager.TrapLogMessage += (s, message) => TrapLog(message);
         _monitoringManager.DeviceStatusChanged += (s, change) => LogMessage(change.Message);
         _discoveryManager = new DiscoveryManager(config.Discovery, config.Snmp, Log.Logger);
-        _configBackupManager!.BackupPassphrase = config.BackupPassphrase;
-        _agentRunner = new AgentRunner(_configManager, _monitoringManager, _configBackupManager, Log.Logger);
+        _configBackupManager!.GetBackupPassphrase = () => _configManager.CurrentConfig.BackupPassphrase;
+        _agentRunner = new AgentRunner(_configManager, _monitoringManager, Log.Logger);
         _agentRunner.HeartbeatCompleted += AgentRunner_HeartbeatCompleted;
 
         RefreshMonitoringList();
@@ -239,7 +239,6 @@ public partial class MainForm
         }
 
         _configManager!.CurrentConfig.BackupPassphrase = passphrase;
-        _configBackupManager!.BackupPassphrase = passphrase;
         _configManager.SetCredentials(apiKey, portalUrl);
 
         lblSettingsStatus.Text = "Settings saved";

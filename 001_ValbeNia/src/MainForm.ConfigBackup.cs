@@ -46,7 +46,7 @@ public partial class MainForm
         // Device type dropdown on same row
         cmbDeviceType = new ComboBox { Font = new Font("Segoe UI", 9f), Location = new Point(375, y), Size = new Size(115, 23), DropDownStyle = ComboBoxStyle.DropDownList };
         // Index 0 makes cisco_ios the default device type.
-        cmbDeviceType.Items.AddRange(new[] { "cisco_ios", "hp_procurve", "hp_aruba_os", "aruba_cx", "ruckus_icx", "juniper_junos", "ubiquiti_edgeswitch", "mikrotik_routeros", "fortinet_fortigate", "dell_powerconnect" });
+        cmbDeviceType.Items.AddRange(new[] { "cisco_ios", "hp_procurve", "hp_aruba_os", "aruba_cx", "ruckus_icx", "juniper_junos", "ubiquiti_edgeswitch", "mikrotik_routeros", "fortinet_fortigate", "dell_powerconnect", "generic_linux" });
         cmbDeviceType.SelectedIndex = 0;
         configBackupTab.Controls.Add(cmbDeviceType);
 
@@ -353,5 +353,162 @@ public partial class MainForm
         bool isV3 = cmbSnmpTestVersion?.SelectedItem?.ToString() == "v3";
         foreach (var ctrl in _snmpV2Controls) ctrl.Visible = !isV3;
         foreach (var ctrl in _snmpV3Controls) ctrl.Visible = isV3;
+    }
+}
+
+public partial class MainForm
+{
+    private void BtnAddBackupTarget_Click(object? sender, EventArgs e)
+    {
+        var ip = txtBackupIp.Text.Trim();
+        var username = txtBackupUsername.Text.Trim();
+        if (!System.Net.IPAddress.TryParse(ip, out _) || string.IsNullOrEmpty(username))
+        {
+            MessageBox.Show("Please enter a valid IP address and a username.", "Target Incomplete",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
+        _configBackupManager!.AddTarget(new BackupTarget
+        {
+            IpAddress = ip,
+            Username = username,
+            Password = txtBackupPassword.Text,
+            DeviceType = cmbDeviceType.SelectedItem?.ToString() ?? "cisco_ios",
+            StorageLocation = (BackupStorageLocation)cmbStorageLocation.SelectedIndex,
+            ScheduleType = (BackupScheduleType)cmbScheduleType.SelectedIndex
+        });
+        BackupLog($"Target added: {ip} ({cmbDeviceType.SelectedItem})");
+        txtBackupIp.Clear();
+        txtBackupPassword.Clear();
+        RefreshBackupTargetList();
+    }
+
+    private void BtnRemoveBackupTarget_Click(object? sender, EventArgs e)
+    {
+        foreach (ListViewItem item in lvBackupTargets.SelectedItems)
+            _configBackupManager!.RemoveTarget((BackupTarget)item.Tag);
+        RefreshBackupTargetList();
+    }
+
+    private void BtnRemoveAllBackupTargets_Click(object? sender, EventArgs e)
+    {
+        if (MessageBox.Show("Remove all backup targets?", "Clear All",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            return;
+        _configBackupManager!.ClearTargets();
+        BackupLog("All targets removed");
+        RefreshBackupTargetList();
+    }
+
+    /// <summary>
+    /// Backs up the selected targets, or all of them when none is selected, one after another.
+    /// </summary>
+    private async void BtnBackupNow_Click(object? sender, EventArgs e)
+    {
+        var targets = lvBackupTargets.SelectedItems.Count > 0
+            ? lvBackupTargets.SelectedItems.Cast<ListViewItem>().Select(i => (BackupTarget)i.Tag).ToList()
+            : _configBackupManager!.Targets;
+        if (targets.Count == 0)
+            return;
+
+        btnBackupNow.Enabled = false;
+        lblBackupStatus.Text = "Backing up...";
+        lblBackupStatus.ForeColor = Color.Orange;
+        foreach (var target in targets)
+        {
+            BackupLog($"Backing up {target.IpAddress}...");
+            await _configBackupManager!.BackupNowAsync(target);
+        }
+        btnBackupNow.Enabled = true;
+        lblBackupStatus.Text = "Ready";
+        lblBackupStatus.ForeColor = Color.Gray;
+        RefreshBackupTargetList();
+    }
+
+    private void BtnViewConfig_Click(object? sender, EventArgs e)
+    {
+        if (lvBackupTargets.SelectedItems.Count == 0)
+        {
+            MessageBox.Show("Please select a target.", "No Selection", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        var target = (BackupTarget)lvBackupTargets.SelectedItems[0].Tag;
+        var config = _configBackupManager!.GetLastConfig(target);
+        if (config == null)
+        {
+            MessageBox.Show($"No configuration has been backed up for {target.IpAddress} yet.", "No Backup",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+
+        var viewer = new Form { Text = $"Configuration - {target.IpAddress}", Size = new Size(700, 550), StartPosition = FormStartPosition.CenterParent };
+        viewer.Controls.Add(new TextBox
+        {
+            Multiline = true,
+            ReadOnly = true,
+            ScrollBars = ScrollBars.Both,
+            WordWrap = false,
+            Font = new Font("Consolas", 9f),
+            Dock = DockStyle.Fill,
+            Text = config.Replace("\r\n", "\n").Replace("\n", Environment.NewLine)
+        });
+        viewer.Show(this);
+    }
+
+    private void BtnExportBackupCsv_Click(object? sender, EventArgs e)
+    {
+        using var dialog = new SaveFileDialog { Filter = "CSV files (*.csv)|*.csv", FileName = "backup_targets.csv" };
+        if (dialog.ShowDialog() != DialogResult.OK)
+            return;
+        _configBackupManager!.ExportCsv(dialog.FileName);
+        BackupLog($"Exported {_configBackupManager.TargetCount} targets to {dialog.FileName}");
+    }
+
+    private void BtnImportBackupCsv_Click(object? sender, EventArgs e)
+    {
+        using var dialog = new OpenFileDialog { Filter = "CSV files (*.csv)|*.csv" };
+        if (dialog.ShowDialog() != DialogResult.OK)
+            return;
+        var added = _configBackupManager!.ImportCsv(dialog.FileName);
+        BackupLog($"Imported {added} targets from {dialog.FileName}");
+        RefreshBackupTargetList();
+    }
+
+    private void RefreshBackupTargetList()
+    {
+        var targets = _configBackupManager!.Targets;
+        lvBackupTargets.BeginUpdate();
+        lvBackupTargets.Items.Clear();
+        foreach (var target in targets)
+        {
+            lvBackupTargets.Items.Add(new ListViewItem(new[]
+            {
+                target.IpAddress,
+                target.Hostname ?? "",
+                target.DeviceType,
+                target.StorageLocation.ToString(),
+                cmbScheduleType.Items[(int)target.ScheduleType].ToString(),
+                target.LastBackup?.ToLocalTime().ToString("MM-dd HH:mm") ?? "Never",
+                target.LastBackup.HasValue ? target.LastStatus.ToString() : ""
+            }) { Tag = target });
+        }
+        lvBackupTargets.EndUpdate();
+        lblBackupSummary.Text = $"{targets.Count} targets | " +
+            $"{targets.Count(t => t.LastStatus is BackupStatus.Success or BackupStatus.NoChange)} successful | " +
+            $"{targets.Count(t => t.LastStatus == BackupStatus.Failed)} failed";
+    }
+
+    /// <summary>
+    /// Raised on the backup's thread, for scheduled runs as well as Backup Now.
+    /// </summary>
+    private void ConfigBackupManager_BackupCompleted(object? sender, (BackupTarget Target, DeviceBackup Backup) e)
+    {
+        var backup = e.Backup;
+        BackupLog(backup.Status == BackupStatus.Failed
+            ? $"FAILED: {e.Target.IpAddress} - {backup.ErrorMessage}"
+            : $"{backup.Status.ToString().ToUpperInvariant()}: {e.Target.IpAddress} ({backup.SizeBytes:N0} bytes, hash {backup.Hash?[..12]})");
+        if (IsHandleCreated)
+            BeginInvoke(new Action(RefreshBackupTargetList));
     }
 }

@@ -1,6 +1,5 @@
 using Serilog;
 using ValbeNia.Comms;
-using ValbeNia.ConfigBackup;
 using ValbeNia.Core.Configuration;
 using ValbeNia.Core.Interfaces;
 using ValbeNia.Core.Models;
@@ -18,7 +17,6 @@ public class AgentRunner
 {
     private readonly ConfigurationManager _configManager;
     private readonly MonitoringManager _monitoringManager;
-    private readonly ConfigBackupManager _configBackupManager;
     private readonly ILogger _logger;
 
     public CloudClient? CloudClient { get; private set; }
@@ -30,12 +28,10 @@ public class AgentRunner
     /// </summary>
     public event EventHandler<bool>? HeartbeatCompleted;
 
-    public AgentRunner(ConfigurationManager configManager, MonitoringManager monitoringManager,
-        ConfigBackupManager configBackupManager, ILogger logger)
+    public AgentRunner(ConfigurationManager configManager, MonitoringManager monitoringManager, ILogger logger)
     {
         _configManager = configManager;
         _monitoringManager = monitoringManager;
-        _configBackupManager = configBackupManager;
         _logger = logger;
 
         // Reports and switch-port data reach the portal only while the agent runs.
@@ -95,7 +91,6 @@ public class AgentRunner
         if (!string.IsNullOrEmpty(result.BackupPassphrase) && result.BackupPassphrase != config.BackupPassphrase)
         {
             config.BackupPassphrase = result.BackupPassphrase!;
-            _configBackupManager.BackupPassphrase = config.BackupPassphrase;
             _configManager.Save();
         }
         _logger.Information("Configuration applied from portal ({Count} devices)", result.Devices?.Count ?? 0);

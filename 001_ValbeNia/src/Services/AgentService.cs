@@ -25,8 +25,8 @@ public class AgentService : BackgroundService
         }
 
         var monitoringManager = new MonitoringManager(Log.Logger);
-        var configBackupManager = new ConfigBackupManager(Log.Logger) { BackupPassphrase = config.BackupPassphrase };
-        var runner = new AgentRunner(configManager, monitoringManager, configBackupManager, Log.Logger);
+        var configBackupManager = new ConfigBackupManager(Log.Logger) { GetBackupPassphrase = () => configManager.CurrentConfig.BackupPassphrase };
+        var runner = new AgentRunner(configManager, monitoringManager, Log.Logger);
         var (started, message) = await runner.StartAsync(stoppingToken);
         if (!started)
         {

@@ -131,9 +131,20 @@ public partial class MainForm
     // Device Monitoring Tab
     // ══════════════════════════════════════════
 
+    /// <summary>
+    /// Starts monitoring and, when enabled, the trap listener with it, as the auto-start does.
+    /// </summary>
     private void BtnStartMonitoring_Click(object? sender, EventArgs e)
     {
         _monitoringManager!.Start();
+        var snmpSettings = _configManager!.CurrentConfig.Snmp;
+        if (snmpSettings.TrapListenerEnabled && !_monitoringManager.GetTrapStats().isRunning)
+        {
+            _monitoringManager.StartTrapListener(snmpSettings.TrapListenerPort);
+            TrapLog(_monitoringManager.GetTrapStats().isRunning
+                ? $"Trap listener started on UDP port {snmpSettings.TrapListenerPort}"
+                : "FAILED to start trap listener - port may be in use by another application");
+        }
         btnStartMonitoring.Enabled = false;
         btnStopMonitoring.Enabled = true;
         lblMonitoringStatus.Text = "Running";
@@ -144,6 +155,7 @@ public partial class MainForm
     private void BtnStopMonitoring_Click(object? sender, EventArgs e)
     {
         _monitoringManager!.Stop();
+        _monitoringManager.StopTrapListener();
         btnStartMonitoring.Enabled = true;
         btnStopMonitoring.Enabled = false;
         lblMonitoringStatus.Text = "Stopped";

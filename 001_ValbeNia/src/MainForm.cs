@@ -291,6 +291,10 @@ public partial class MainForm : Form
         logsTab = new TabPage("Logs");
         logsTab.BackColor = Color.White;
         tabControl.TabPages.Add(logsTab);
+        // Each page takes its final size before its controls are anchored, so bottom-anchored
+        // buttons stay inside the page.
+        foreach (TabPage page in tabControl.TabPages)
+            page.Size = tabControl.DisplayRectangle.Size;
 
         InitializeStatusTab();
         InitializeDiscoveryTab();

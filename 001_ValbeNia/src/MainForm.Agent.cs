@@ -339,7 +339,7 @@ public partial class MainForm
 
     private void BtnInstallService_Click(object? sender, EventArgs e)
     {
-        var output = RunSc($"create {ServiceName} binPath= \"\\\"{Application.ExecutablePath}\\\" --service\" start= auto DisplayName= \"DalteLin Agent\"");
+        var output = RunSc($"create {ServiceName} binPath= \"\\\"{typeof(MainForm).Assembly.Location}\\\" --service\" start= auto DisplayName= \"DalteLin Agent\"");
         LogMessage("Install service: " + output.Trim());
         UpdateServiceStatus();
     }

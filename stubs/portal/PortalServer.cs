@@ -45,6 +45,9 @@ public class PortalServer : IDisposable
     private readonly Dictionary<string, TerminalState> _terminals = new();
     private int _counter;
 
+    /// <summary>Heartbeats received so far, for whoever watches the stand-in.</summary>
+    public int HeartbeatCount { get; private set; }
+
     public PortalServer(int port, JObject data, string uploadsDir)
     {
         _data = data;
@@ -141,6 +144,7 @@ public class PortalServer : IDisposable
                 }.ToString());
 
             case ("POST", "heartbeat"):
+                HeartbeatCount++;
                 var commands = new JArray(_pendingCommands);
                 _pendingCommands.Clear();
                 return (200, new JObject

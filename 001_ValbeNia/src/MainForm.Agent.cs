@@ -87,7 +87,11 @@ public partial class MainForm
         _terminalManager = _agentRunner.TerminalManager;
         _terminalRelay = _agentRunner.TerminalRelay;
         _terminalRelay!.Log += (s, line) => TerminalLog(line);
-        _terminalRelay.StatusChanged += (s, status) => BeginInvoke(new Action(() => lblTerminalStatus.Text = status));
+        _terminalRelay.StatusChanged += (s, status) =>
+        {
+            if (!IsDisposed)
+                BeginInvoke(new Action(() => lblTerminalStatus.Text = status));
+        };
 
         _isRunning = true;
         _startTime = DateTime.Now;

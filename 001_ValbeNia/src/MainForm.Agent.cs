@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using Serilog;
 using ValbeNia.Core.Configuration;
-using ValbeNia.Core.Models;
 using ValbeNia.Discovery;
 using ValbeNia.Monitors;
 using ValbeNia.Services;

@@ -1,7 +1,6 @@
 using Serilog;
 using ValbeNia.Comms;
 using ValbeNia.Core.Configuration;
-using ValbeNia.Core.Interfaces;
 using ValbeNia.Core.Models;
 using ValbeNia.Monitors;
 
@@ -77,11 +76,11 @@ public class AgentRunner
     /// Fetches the portal's configuration and applies device credentials, the scan interval and
     /// the backup passphrase.
     /// </summary>
-    public async Task<ConfigUpdateResult> ApplyConfigurationAsync(CancellationToken cancellationToken)
+    private async Task ApplyConfigurationAsync(CloudClient cloudClient, CancellationToken cancellationToken)
     {
-        var result = await CloudClient!.FetchConfigurationAsync(cancellationToken);
+        var result = await cloudClient.FetchConfigurationAsync(cancellationToken);
         if (!result.Success)
-            return result;
+            return;
 
         if (result.Devices != null)
             _monitoringManager.UpdateDeviceCredentials(result.Devices);
@@ -94,7 +93,6 @@ public class AgentRunner
             _configManager.Save();
         }
         _logger.Information("Configuration applied from portal ({Count} devices)", result.Devices?.Count ?? 0);
-        return result;
     }
 
     private async Task HeartbeatLoopAsync(CloudClient cloudClient, CancellationToken cancellationToken)
@@ -114,7 +112,7 @@ public class AgentRunner
                     (DateTime.UtcNow - lastConfigPoll).TotalSeconds >= cloud.ConfigPollIntervalSeconds))
                 {
                     lastConfigPoll = DateTime.UtcNow;
-                    await ApplyConfigurationAsync(cancellationToken);
+                    await ApplyConfigurationAsync(cloudClient, cancellationToken);
                 }
 
                 await Task.Delay(TimeSpan.FromSeconds(cloud.HeartbeatIntervalSeconds), cancellationToken);
@@ -128,7 +126,8 @@ public class AgentRunner
         finally
         {
             TerminalRelay?.Stop();
-            CloudClient = null;
+            if (CloudClient == cloudClient)
+                CloudClient = null;
         }
     }
 

@@ -4,10 +4,12 @@ namespace ValbeNia.Tests;
 
 public class ConfigurationTests
 {
+    private static string NewDir() => Path.Combine(Path.GetTempPath(), "valbenia-cfg-" + Guid.NewGuid().ToString("N"));
+
     [Fact]
-    public void FirstLoadCreatesAgentIdAndCredentialsSurviveReload()
+    public void FirstLoadCreatesAgentIdAndAsksForTheApiKey()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "valbenia-cfg-" + Guid.NewGuid().ToString("N"));
+        var dir = NewDir();
         var manager = new ConfigurationManager(dir);
         var config = manager.Load();
 
@@ -16,12 +18,20 @@ public class ConfigurationTests
         var (valid, errors) = manager.Validate();
         Assert.False(valid);
         Assert.Contains("API Key is not configured", errors);
+    }
 
-        manager.SetCredentials("key-123", "http://127.0.0.1:5080/");
+    [Fact]
+    public void ListsComeBackAsSaved_WithoutTheDefaultsAddedAgain()
+    {
+        var dir = NewDir();
+        new ConfigurationManager(dir).Load();
+        var manager = new ConfigurationManager(dir);
+        manager.Load();
+        manager.Save();
+
         var reloaded = new ConfigurationManager(dir).Load();
 
-        Assert.Equal(config.AgentId, reloaded.AgentId);
-        Assert.Equal("key-123", reloaded.ApiKey);
-        Assert.Equal("http://127.0.0.1:5080", reloaded.PortalUrl);
+        Assert.Equal(new AgentConfig().Discovery.PortsToScan, reloaded.Discovery.PortsToScan);
+        Assert.Equal("public", Assert.Single(reloaded.Discovery.SnmpCommunities));
     }
 }

@@ -101,6 +101,7 @@ public partial class MainForm
         btnStartStop.Text = "Stop Agent";
         btnStartStop.BackColor = Color.FromArgb(200, 50, 50);
         LogMessage($"Agent started (site {_configManager.CurrentConfig.SiteId})");
+        _configBackupManager?.Start();
     }
 
     private void StopAgent()
@@ -288,8 +289,16 @@ public partial class MainForm
         lblWebsite.LinkClicked += (s, e) =>
         {
             var url = _configManager?.CurrentConfig.PortalUrl;
-            if (!string.IsNullOrEmpty(url))
+            if (string.IsNullOrEmpty(url))
+                return;
+            try
+            {
                 Process.Start(url);
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Could not open {url}: {ex.Message}");
+            }
         };
         Controls.Add(lblWebsite);
 
@@ -382,11 +391,14 @@ public partial class MainForm
     /// <summary>
     /// Reads the state from sc.exe's answer: error 1060 means the service does not exist.
     /// </summary>
-    internal static string ParseServiceState(string scOutput) =>
-        scOutput.Contains("1060") ? "Not installed"
-        : scOutput.Contains("RUNNING") ? "Running"
-        : scOutput.Contains("STATE") ? "Stopped"
-        : "Unknown";
+    private static string ParseServiceState(string scOutput)
+    {
+        if (scOutput.Contains("1060"))
+            return "Not installed";
+        if (scOutput.Contains("RUNNING"))
+            return "Running";
+        return scOutput.Contains("STATE") ? "Stopped" : "Unknown";
+    }
 
     /// <summary>
     /// The Service Control Manager is driven through sc.exe; ServiceController is not available

@@ -354,10 +354,7 @@ public partial class MainForm
         foreach (var ctrl in _snmpV2Controls) ctrl.Visible = !isV3;
         foreach (var ctrl in _snmpV3Controls) ctrl.Visible = isV3;
     }
-}
 
-public partial class MainForm
-{
     private void BtnAddBackupTarget_Click(object? sender, EventArgs e)
     {
         var ip = txtBackupIp.Text.Trim();

@@ -102,8 +102,9 @@ public class ConfigBackupManager
 
         try
         {
-            var profile = DeviceProfiles.Get(target.DeviceType)
-                ?? throw new InvalidOperationException($"Unknown device type '{target.DeviceType}'");
+            var profile = DeviceProfiles.Get(target.DeviceType);
+            if (profile == null)
+                throw new InvalidOperationException($"Unknown device type '{target.DeviceType}'");
 
             string output;
             using (var client = new SshDeviceClient(target, profile, _logger))
@@ -115,15 +116,16 @@ public class ConfigBackupManager
                 output = await client.GetRunningConfigAsync(cancellationToken);
             }
 
-            var config = string.Join(Environment.NewLine, output.Split('\n')
-                .Select(line => line.Trim('\r'))
-                .Where(line => !profile.StripPatterns.Any(p => Regex.IsMatch(line, p))));
+            var lines = output.Split('\n').Select(line => line.Trim('\r')).ToList();
+            var config = string.Join(Environment.NewLine, lines);
             if (string.IsNullOrWhiteSpace(config))
                 throw new InvalidOperationException("The device returned no configuration");
 
+            // Only the hash leaves out the profile's StripPatterns lines; the stored configuration keeps them.
+            var hashed = string.Join(Environment.NewLine, lines.Where(line => !profile.StripPatterns.Any(p => Regex.IsMatch(line, p))));
             var bytes = Encoding.UTF8.GetBytes(config);
             using (var sha = SHA256.Create())
-                backup.Hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+                backup.Hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(hashed))).Replace("-", "").ToLowerInvariant();
             backup.Content = config;
             backup.SizeBytes = bytes.Length;
 
@@ -243,11 +245,12 @@ public class ConfigBackupManager
                 Port = int.TryParse(Field(1), out var port) ? port : 22,
                 Username = Field(2),
                 Password = Field(3),
-                EnablePassword = Field(4) is "" ? null : Field(4),
-                Hostname = Field(5) is "" ? null : Field(5),
-                DeviceType = Field(6) is "" ? "cisco_ios" : Field(6),
+                EnablePassword = string.IsNullOrEmpty(Field(4)) ? null : Field(4),
+                Hostname = string.IsNullOrEmpty(Field(5)) ? null : Field(5),
+                DeviceType = string.IsNullOrEmpty(Field(6)) ? "cisco_ios" : Field(6),
                 StorageLocation = Enum.TryParse<BackupStorageLocation>(Field(7), true, out var storage) ? storage : BackupStorageLocation.Local,
-                ScheduleType = Enum.TryParse<BackupScheduleType>(Field(8), true, out var schedule) ? schedule : BackupScheduleType.Daily
+                ScheduleType = Enum.TryParse<BackupScheduleType>(Field(8), true, out var schedule) && Enum.IsDefined(typeof(BackupScheduleType), schedule)
+                    ? schedule : BackupScheduleType.Daily
             });
             count++;
         }
@@ -262,10 +265,20 @@ public class ConfigBackupManager
         for (int i = 0; i < line.Length; i++)
         {
             var c = line[i];
-            if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"') { current.Append('"'); i++; }
-            else if (c == '"') quoted = !quoted;
-            else if (c == ',' && !quoted) { fields.Add(current.ToString()); current.Clear(); }
-            else current.Append(c);
+            if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"')
+            {
+                current.Append('"');
+                i++;
+            }
+            else if (c == '"')
+                quoted = !quoted;
+            else if (c == ',' && !quoted)
+            {
+                fields.Add(current.ToString());
+                current.Clear();
+            }
+            else
+                current.Append(c);
         }
         fields.Add(current.ToString());
         return fields;
@@ -316,12 +329,17 @@ public class ConfigBackupManager
     }
 
     /// <summary>backups/&lt;address&gt; in the data folder, with characters a file name cannot hold replaced by _.</summary>
-    private string TargetFolder(BackupTarget target) =>
-        Path.Combine(_dataDirectory, "backups", string.Join("_", target.IpAddress.Split(Path.GetInvalidFileNameChars().Append(':').ToArray())));
+    private string TargetFolder(BackupTarget target)
+    {
+        var unsafeChars = Path.GetInvalidFileNameChars().Append(':').ToArray();
+        return Path.Combine(_dataDirectory, "backups", string.Join("_", target.IpAddress.Split(unsafeChars)));
+    }
 
     /// <summary>Caller holds _lock.</summary>
-    private void SaveTargets() =>
+    private void SaveTargets()
+    {
         File.WriteAllText(_targetsFile, JsonConvert.SerializeObject(_targets, Formatting.Indented));
+    }
 
     /// <summary>
     /// AES-256-CBC with PKCS7 padding; the key is PBKDF2 (HMAC-SHA256, 100,000 iterations) of the
@@ -336,17 +354,7 @@ public class ConfigBackupManager
         aes.Key = DeriveKey(passphrase, salt);
         aes.GenerateIV();
         using var encryptor = aes.CreateEncryptor();
-        return [.. salt, .. aes.IV, .. encryptor.TransformFinalBlock(plain, 0, plain.Length)];
-    }
-
-    /// <summary>Reverses Encrypt.</summary>
-    public static byte[] Decrypt(byte[] data, string passphrase)
-    {
-        using var aes = Aes.Create();
-        aes.Key = DeriveKey(passphrase, data.Take(16).ToArray());
-        aes.IV = data.Skip(16).Take(16).ToArray();
-        using var decryptor = aes.CreateDecryptor();
-        return decryptor.TransformFinalBlock(data, 32, data.Length - 32);
+        return salt.Concat(aes.IV).Concat(encryptor.TransformFinalBlock(plain, 0, plain.Length)).ToArray();
     }
 
     private static byte[] DeriveKey(string passphrase, byte[] salt)

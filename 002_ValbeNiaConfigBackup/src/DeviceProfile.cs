@@ -31,7 +31,7 @@ public class DeviceProfile
     public string ShowVersion { get; set; } = string.Empty;
     public string ExitCommand { get; set; } = string.Empty;
 
-    /// <summary>Regular expressions; configuration lines matching any of them are removed before the hash.</summary>
+    /// <summary>Regular expressions; configuration lines matching any of them are left out of the hash only, not of the stored configuration.</summary>
     public List<string> StripPatterns { get; set; } = new();
 
     /// <summary>Text that starts / ends the configuration in the command output, where the profile names one.</summary>

@@ -452,13 +452,13 @@ public class SnmpDiscovery : INetworkDiscovery
             // Within an enterprise block the keyword tests are ordered. A description containing
             // both "switch" and "router" is classed as a switch.
             if (descr.Contains("switch") || descr.Contains("catalyst"))
-                return DeviceType.NetworkSwitch;
+                return DeviceType.Switch;
             if (descr.Contains("router") || descr.Contains("isr"))
                 return DeviceType.Router;
             if (descr.Contains("asa") || descr.Contains("firewall"))
                 return DeviceType.Firewall;
             if (descr.Contains("wireless") || descr.Contains("aironet") || descr.Contains("air-") || descr.Contains("802.11"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
         }
 
         // Meraki devices (1.3.6.1.4.1.29671.*)
@@ -467,14 +467,14 @@ public class SnmpDiscovery : INetworkDiscovery
             // Keywords are plain substring tests, so short ones also match inside longer words of
             // the description.
             if (descr.Contains("mr") || descr.Contains("wireless") || descr.Contains("access point"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             if (descr.Contains("ms") || descr.Contains("switch"))
-                return DeviceType.NetworkSwitch;
+                return DeviceType.Switch;
             if (descr.Contains("mx") || descr.Contains("security appliance"))
                 return DeviceType.Firewall;
             // Meraki devices (ObjectID 29671) are almost always APs by SNMP.
             // Default to WirelessAP for devices the TCP port scan didn't classify.
-            return DeviceType.WirelessAP;
+            return DeviceType.AccessPoint;
         }
 
         // Aruba/HPE devices (1.3.6.1.4.1.11.* or 1.3.6.1.4.1.47196.*)
@@ -486,21 +486,21 @@ public class SnmpDiscovery : INetworkDiscovery
             if (descr.Contains("instant on") || descr.Contains("instant-on") ||
                 descr.Contains("iap-") || descr.Contains("instantap") ||
                 descr.Contains("aruba ap") || descr.Contains("arubaos") && descr.Contains("ap"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             if (descr.Contains("wireless") || descr.Contains("802.11"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             if (descr.Contains("switch") || descr.Contains("procurve") || descr.Contains("aruba-cx"))
-                return DeviceType.NetworkSwitch;
+                return DeviceType.Switch;
         }
 
         // Ubiquiti devices (1.3.6.1.4.1.41112.*)
         if (objectId.StartsWith("1.3.6.1.4.1.41112."))
         {
             if (descr.Contains("switch") || descr.Contains("edgeswitch") || descr.Contains("usw"))
-                return DeviceType.NetworkSwitch;
+                return DeviceType.Switch;
             if (descr.Contains("unifi") || descr.Contains("uap") || descr.Contains("u6") ||
                 descr.Contains("nanostation") || descr.Contains("802.11"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             if (descr.Contains("router") || descr.Contains("edgerouter") || descr.Contains("udm") ||
                 descr.Contains("usg"))
                 return DeviceType.Router;
@@ -513,16 +513,16 @@ public class SnmpDiscovery : INetworkDiscovery
                 descr.Contains("r310") || descr.Contains("r510") || descr.Contains("r610") ||
                 descr.Contains("r710") || descr.Contains("r720") || descr.Contains("t310") ||
                 descr.Contains("t610"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             if (descr.Contains("switch") || descr.Contains("icx"))
-                return DeviceType.NetworkSwitch;
+                return DeviceType.Switch;
         }
 
         // Fortinet devices (1.3.6.1.4.1.12356.*)
         if (objectId.StartsWith("1.3.6.1.4.1.12356."))
         {
             if (descr.Contains("forti ap") || descr.Contains("fortiap"))
-                return DeviceType.WirelessAP;
+                return DeviceType.AccessPoint;
             // Anything under this prefix that is not named as an AP is classed as a firewall.
             return DeviceType.Firewall;
         }
@@ -536,14 +536,14 @@ public class SnmpDiscovery : INetworkDiscovery
             return DeviceType.VoipPhone;
 
         // Generic detection based on description
-        if (descr.Contains("switch")) return DeviceType.NetworkSwitch;
+        if (descr.Contains("switch")) return DeviceType.Switch;
         if (descr.Contains("router")) return DeviceType.Router;
         if (descr.Contains("firewall")) return DeviceType.Firewall;
         if (descr.Contains("wireless") || descr.Contains("access point") || descr.Contains(" ap ") ||
             descr.Contains("802.11") || descr.Contains("instant on") || descr.Contains("meraki mr") ||
             descr.Contains("aironet") || descr.Contains("iap-") || descr.Contains("aruba ap") ||
             descr.Contains("zoneflex") || descr.Contains("unleashed"))
-            return DeviceType.WirelessAP;
+            return DeviceType.AccessPoint;
         // A Windows description counts as a server only when it also contains "server"; otherwise
         // it is a workstation.
         if (descr.Contains("windows"))

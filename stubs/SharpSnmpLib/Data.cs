@@ -234,11 +234,14 @@ internal sealed class CommonPdu(SnmpType type, int requestId, int errorStatus, i
 
     public IList<Variable> Variables => variables;
 
-    public byte[] ToBytes() => Ber.Tlv(type,
-        new Integer32(requestId).ToBytes(),
-        new Integer32(errorStatus).ToBytes(),
-        new Integer32(errorIndex).ToBytes(),
-        Ber.EncodeVariables(variables));
+    public byte[] ToBytes()
+    {
+        return Ber.Tlv(type,
+            new Integer32(requestId).ToBytes(),
+            new Integer32(errorStatus).ToBytes(),
+            new Integer32(errorIndex).ToBytes(),
+            Ber.EncodeVariables(variables));
+    }
 }
 
 /// <summary>

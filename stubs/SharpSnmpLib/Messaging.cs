@@ -235,15 +235,18 @@ internal sealed class SnmpMessage : ISnmpMessage
 
     public ISnmpPdu Pdu() => Body;
 
-    public static SnmpMessage V3(int messageId, int maxSize, OctetString userName, SnmpMessage? report, CommonPdu pdu) => new()
+    public static SnmpMessage V3(int messageId, int maxSize, OctetString userName, SnmpMessage? report, CommonPdu pdu)
     {
-        Version = VersionCode.V3,
-        MessageId = messageId,
-        MaxSize = maxSize,
-        UserName = userName.GetRaw(),
-        Report = report,
-        Body = pdu
-    };
+        return new SnmpMessage
+        {
+            Version = VersionCode.V3,
+            MessageId = messageId,
+            MaxSize = maxSize,
+            UserName = userName.GetRaw(),
+            Report = report,
+            Body = pdu
+        };
+    }
 
     public byte[] Encode(IPrivacyProvider? privacy)
     {
@@ -325,8 +328,9 @@ internal sealed class SnmpMessage : ISnmpMessage
         var scopedOffset = position;
         if ((flags & FlagPriv) != 0)
         {
-            var cipher = usmPrivacy?.Cipher
-                ?? throw new FormatException("Encrypted SNMPv3 message and no privacy key for its user");
+            var cipher = usmPrivacy?.Cipher;
+            if (cipher == null)
+                throw new FormatException("Encrypted SNMPv3 message and no privacy key for its user");
             scoped = cipher.Decrypt(Ber.ReadOctets(buffer, ref position), message.EngineId, message.EngineBoots, message.EngineTime, privParams);
             scopedOffset = 0;
         }

@@ -190,8 +190,9 @@ internal abstract class UsmCipher(OctetString phrase, IAuthenticationProvider au
 
     protected byte[] LocalKey(byte[] engineId, int length)
     {
-        var usm = (auth as IUsmAuthentication)?.Usm
-            ?? throw new InvalidOperationException("SNMPv3 privacy needs an authentication protocol");
+        var usm = (auth as IUsmAuthentication)?.Usm;
+        if (usm == null)
+            throw new InvalidOperationException("SNMPv3 privacy needs an authentication protocol");
         _key ??= usm.PasswordToKey(phrase.GetRaw());
         return usm.Extend(usm.Localize(_key, engineId), length);
     }

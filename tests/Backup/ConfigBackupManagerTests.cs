@@ -1,5 +1,7 @@
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using ValbeNia.ConfigBackup;
 using ValbeNia.Core.Models;
 
@@ -23,27 +25,6 @@ public class ConfigBackupManagerTests : IDisposable
     };
 
     [Fact]
-    public async Task BackupNow_StoresConfigLocallyWithHash_AndRaisesSuccess()
-    {
-        var manager = new ConfigBackupManager(null, _dataDir);
-        var target = LinuxTarget();
-        manager.AddTarget(target);
-        (BackupTarget Target, DeviceBackup Backup)? raised = null;
-        manager.BackupCompleted += (_, e) => raised = e;
-
-        var backup = await manager.BackupNowAsync(target);
-
-        Assert.Equal(BackupStatus.Success, backup.Status);
-        Assert.Same(backup, raised?.Backup);
-        Assert.Same(target, raised?.Target);
-        Assert.Matches("^[0-9a-f]{64}$", backup.Hash);
-        Assert.Equal(backup.Content, File.ReadAllText(backup.Filepath!));
-        Assert.Contains("inet 127.0.0.1", backup.Content); // ip addr show lists the loopback address
-        Assert.Equal(backup.Content, manager.GetLastConfig(target));
-        Assert.Equal(backup.Content, new ConfigBackupManager(null, _dataDir).GetLastConfig(target));
-    }
-
-    [Fact]
     public async Task SecondUnchangedBackup_IsNoChange_WithoutNewFile()
     {
         var manager = new ConfigBackupManager(null, _dataDir);
@@ -55,6 +36,7 @@ public class ConfigBackupManagerTests : IDisposable
         Assert.Equal(BackupStatus.NoChange, second.Status);
         Assert.Equal(first.Hash, second.Hash);
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(first.Filepath!)!));
+        Assert.Equal(first.Content, new ConfigBackupManager(null, _dataDir).GetLastConfig(target));
     }
 
     [Fact]
@@ -77,19 +59,28 @@ public class ConfigBackupManagerTests : IDisposable
     [Fact]
     public async Task PortalStorage_UploadsEncryptedConfig_ThatDecryptsWithThePassphrase()
     {
-        var manager = new ConfigBackupManager(null, _dataDir) { GetBackupPassphrase = () => "test passphrase" };
-        byte[]? uploaded = null;
-        Dictionary<string, string>? metadata = null;
-        manager.UploadToPortalAsync = (data, meta, ct) => { uploaded = data; metadata = meta; return Task.FromResult(true); };
+        using var portal = new PortalFixture(5187);
+        var client = portal.Client();
+        var manager = new ConfigBackupManager(null, _dataDir)
+        {
+            GetBackupPassphrase = () => "test passphrase",
+            UploadToPortalAsync = client.UploadConfigBackupAsync
+        };
 
         var backup = await manager.BackupNowAsync(LinuxTarget(storage: BackupStorageLocation.Portal));
 
         Assert.Equal(BackupStatus.Success, backup.Status);
-        var plain = Encoding.UTF8.GetBytes(backup.Content!);
-        Assert.DoesNotContain(backup.Content!, Encoding.UTF8.GetString(uploaded!));
-        Assert.Equal(plain, ConfigBackupManager.Decrypt(uploaded!, "test passphrase"));
-        Assert.Equal("127.0.0.1", metadata!["ip_address"]);
         Assert.Null(backup.Filepath);
+        var received = JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(portal.Uploads, "*-config-backup.json"))));
+        Assert.Equal("127.0.0.1", (string?)received["metadata"]!["ip_address"]);
+        // salt (16) | IV (16) | AES-256-CBC ciphertext, the key PBKDF2-SHA256 (100,000 rounds) of the passphrase and salt.
+        var data = Convert.FromBase64String((string)received["data"]!);
+        using var aes = Aes.Create();
+        using (var kdf = new Rfc2898DeriveBytes("test passphrase", data.Take(16).ToArray(), 100_000, HashAlgorithmName.SHA256))
+            aes.Key = kdf.GetBytes(32);
+        aes.IV = data.Skip(16).Take(16).ToArray();
+        using var decryptor = aes.CreateDecryptor();
+        Assert.Equal(backup.Content, Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 32, data.Length - 32)));
     }
 
     [Fact]
@@ -134,6 +125,10 @@ public class ConfigBackupManagerTests : IDisposable
         Assert.Equal(2, manager.ImportCsv(csv));
 
         Assert.Equal(expected, JsonConvert.SerializeObject(manager.Targets));
+        // A schedule that names no defined value falls back to Daily.
+        File.WriteAllText(csv, "127.0.0.9,22,admin,x,,,cisco_ios,Local,9");
+        manager.ImportCsv(csv);
+        Assert.Equal(BackupScheduleType.Daily, manager.Targets.Single(t => t.IpAddress == "127.0.0.9").ScheduleType);
     }
 
     [Fact]

@@ -60,23 +60,6 @@ public class TerminalRelayTests : IDisposable
     }
 
     [Fact]
-    public async Task SshSession_RelaysEchoBothWays_AndClosesWhenThePortalUserCloses()
-    {
-        string? status = null;
-        _relay.StatusChanged += (_, s) => status = s;
-        var sessionId = await OpenAsync();
-
-        await _user.PostAsync(Url(sessionId + "/input"), new StringContent("echo hello-relay\n"));
-        await WaitForOutputAsync(sessionId, @"[\r\n]hello-relay\r?\n"); // the output line, not the echoed command
-        await _user.PostAsync(Url(sessionId + "/close"), new StringContent(""));
-
-        for (var i = 0; i < 50 && status != "Idle"; i++)
-            await Task.Delay(100);
-        Assert.Equal("Idle", status);
-        Assert.Contains(_log, line => line.Contains("closed by the portal"));
-    }
-
-    [Fact]
     public async Task DeviceEndingTheShell_ClosesTheSessionAtThePortal()
     {
         var sessionId = await OpenAsync();

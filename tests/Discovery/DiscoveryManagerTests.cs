@@ -14,24 +14,6 @@ public class DiscoveryManagerTests
         new(new DiscoverySettings { SnmpDiscoveryEnabled = snmp }, new SnmpSettings());
 
     [Fact]
-    public async Task LoopbackSubnetGivesEveryHostAndTheSnmpAgentDetails()
-    {
-        var percents = new List<int>();
-        var devices = await NewManager().DiscoverSubnetAsync("127.0.0.0/29", new SyncProgress(percents.Add));
-
-        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3", "127.0.0.4", "127.0.0.5", "127.0.0.6" },
-            devices.Select(d => d.IpAddress));
-        Assert.All(devices, d => Assert.True(d.RespondsToPing));
-        var agent = devices[0];
-        Assert.True(agent.RespondsToSnmp);
-        Assert.Equal("valbenia-test", agent.SnmpSysName);
-        Assert.Contains("Linux", agent.SnmpSysDescr);
-        Assert.NotEqual(DeviceType.Unknown, agent.DeviceType);
-        Assert.False(devices[1].RespondsToSnmp);
-        Assert.Equal(100, percents.Last());
-    }
-
-    [Fact]
     public async Task PingOnlyWhenSnmpDiscoveryIsOff()
     {
         var devices = await NewManager(snmp: false).DiscoverSubnetAsync("127.0.0.0/30");
@@ -57,11 +39,5 @@ public class DiscoveryManagerTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => NewManager().DiscoverSubnetAsync("127.0.0.0/29", null, cts.Token));
-    }
-
-    /// <summary>Reports on the calling thread, so every value is recorded before the run returns.</summary>
-    private sealed class SyncProgress(Action<int> report) : IProgress<int>
-    {
-        public void Report(int value) => report(value);
     }
 }

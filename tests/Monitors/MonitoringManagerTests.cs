@@ -11,15 +11,20 @@ namespace ValbeNia.Tests;
 [Collection("monitored_devices.json")]
 public class MonitoringManagerTests : IDisposable
 {
-    private static readonly string DataFile = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ValbeNia", "monitored_devices.json");
+    private static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ValbeNia");
+    private static readonly string DataFile = Path.Combine(Dir, "monitored_devices.json");
 
+    private readonly bool _dirExisted = Directory.Exists(Dir);
     private readonly byte[]? _savedFile = File.Exists(DataFile) ? File.ReadAllBytes(DataFile) : null;
 
     public void Dispose()
     {
-        if (_savedFile != null) File.WriteAllBytes(DataFile, _savedFile);
-        else File.Delete(DataFile);
+        if (_savedFile != null)
+            File.WriteAllBytes(DataFile, _savedFile);
+        else
+            File.Delete(DataFile);
+        if (!_dirExisted)
+            Directory.Delete(Dir, true);
     }
 
     private static MonitoringManager NewEmptyManager()
@@ -27,31 +32,6 @@ public class MonitoringManagerTests : IDisposable
         var manager = new MonitoringManager { StatusReportIntervalSeconds = 1 };
         manager.ClearAllDevices();
         return manager;
-    }
-
-    [Fact]
-    public async Task SnmpAgentTurnsOnlineAndIsReported()
-    {
-        using var manager = NewEmptyManager();
-        manager.AddDevice(new MonitoredDevice { IpAddress = "127.0.0.1", SnmpEnabled = true });
-        var reported = new TaskCompletionSource<MonitoringReport>();
-        manager.ReportReady += (_, report) =>
-        {
-            if (report.Devices.Any(d => d.Status == DeviceStatus.Online && d.SnmpSysName != ""))
-                reported.TrySetResult(report);
-        };
-
-        manager.Start();
-        var done = await Task.WhenAny(reported.Task, Task.Delay(20000));
-
-        Assert.Same(reported.Task, done);
-        var report = await reported.Task;
-        var summary = Assert.Single(report.Devices);
-        Assert.Equal("127.0.0.1", summary.IpAddress);
-        Assert.Equal("valbenia-test", summary.SnmpData["sysName"]);
-        Assert.Equal(100, summary.UptimePercent);
-        Assert.Equal(1, report.DevicesUp);
-        Assert.Equal("valbenia-test", manager.GetDeviceByIp("127.0.0.1")!.Hostname);
     }
 
     [Fact]

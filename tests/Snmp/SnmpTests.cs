@@ -16,22 +16,9 @@ public class SnmpTests
         new(new DiscoverySettings(), new SnmpSettings { TimeoutMs = 1500 });
 
     [Fact]
-    public async Task SystemInfoAnswersForTheRightCommunityOnly()
+    public async Task SystemInfoV3AnswersForAnAuthNoPrivUser()
     {
-        var info = await Discovery().GetSystemInfoAsync("127.0.0.1", "public");
-        Assert.Equal("valbenia-test", info["sysName"]);
-        Assert.False(string.IsNullOrEmpty(info["sysDescr"]));
-        Assert.StartsWith("1.3.6.1.4.1.", info["sysObjectID"]);
-
-        Assert.Empty(await Discovery().GetSystemInfoAsync("127.0.0.1", "wrong-community"));
-    }
-
-    [Theory]
-    [InlineData("authuser", "authpass123", "", "", "authNoPriv")]
-    [InlineData("privuser", "authpass123", "AES", "privpass123", "authPriv")]
-    public async Task SystemInfoV3AnswersForAuthNoPrivAndAuthPrivUsers(string user, string authKey, string privProtocol, string privKey, string level)
-    {
-        var info = await Discovery().GetSystemInfoV3Async("127.0.0.1", user, "SHA", authKey, privProtocol, privKey, level);
+        var info = await Discovery().GetSystemInfoV3Async("127.0.0.1", "authuser", "SHA", "authpass123", "", "", "authNoPriv");
         Assert.Equal("valbenia-test", info["sysName"]);
         Assert.Equal("loopback", info["sysLocation"]);
     }

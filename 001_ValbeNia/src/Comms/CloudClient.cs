@@ -31,10 +31,10 @@ public class CloudClient : ICloudClient
     /// Reads the portal URL, key and ids from the given configuration at each request; the
     /// request timeout and the proxy are taken once, here.
     /// </summary>
-    public CloudClient(AgentConfig config, ILogger logger)
+    public CloudClient(AgentConfig config, ILogger? logger = null)
     {
         _config = config;
-        _logger = logger;
+        _logger = logger ?? Log.Logger;
 
         var handler = new HttpClientHandler();
         var proxy = config.Proxy;
@@ -86,39 +86,57 @@ public class CloudClient : ICloudClient
         return (ok ? Read<ConfigUpdateResult>(text) : null) ?? new ConfigUpdateResult();
     }
 
-    public async Task<bool> SendMetricsAsync(MetricsBatch batch, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/metrics", batch, cancellationToken)).Ok;
+    public async Task<bool> SendMetricsAsync(MetricsBatch batch, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/metrics", batch, cancellationToken);
+        return ok;
+    }
 
-    public async Task<bool> SendAlertsAsync(AlertsBatch batch, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/alerts", batch, cancellationToken)).Ok;
+    public async Task<bool> SendAlertsAsync(AlertsBatch batch, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/alerts", batch, cancellationToken);
+        return ok;
+    }
 
-    public async Task<bool> SendDiscoveryAsync(DiscoveryBatch batch, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/discovery", batch, cancellationToken)).Ok;
+    public async Task<bool> SendDiscoveryAsync(DiscoveryBatch batch, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/discovery", batch, cancellationToken);
+        return ok;
+    }
 
     /// <summary>
     /// Sends MonitoringManager's ReportReady report as it is.
     /// </summary>
-    public async Task<bool> SendMonitoringReportAsync(MonitoringReport report, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/monitoring", report, cancellationToken)).Ok;
+    public async Task<bool> SendMonitoringReportAsync(MonitoringReport report, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/monitoring", report, cancellationToken);
+        return ok;
+    }
 
     /// <summary>
     /// Sends MonitoringManager's SwitchPortDataReady batch.
     /// </summary>
-    public async Task<bool> SendSwitchPortDataAsync(SwitchPortBatch batch, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/switch-ports", batch, cancellationToken)).Ok;
+    public async Task<bool> SendSwitchPortDataAsync(SwitchPortBatch batch, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/switch-ports", batch, cancellationToken);
+        return ok;
+    }
 
     /// <summary>
     /// Uploads an encrypted configuration backup (base64 in "data") with its metadata; true when
     /// the portal stored it.
     /// </summary>
-    public async Task<bool> UploadConfigBackupAsync(byte[] encryptedData, Dictionary<string, string> metadata, CancellationToken cancellationToken = default) =>
-        (await SendAsync(HttpMethod.Post, "/api/agent/config-backup", new
+    public async Task<bool> UploadConfigBackupAsync(byte[] encryptedData, Dictionary<string, string> metadata, CancellationToken cancellationToken = default)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/config-backup", new
         {
             agent_id = _config.AgentId,
             site_id = _config.SiteId,
             metadata,
             data = Convert.ToBase64String(encryptedData)
-        }, cancellationToken)).Ok;
+        }, cancellationToken);
+        return ok;
+    }
 
     /// <summary>
     /// One polling step of a relayed terminal: sends the device's output (and whether the device

@@ -15,9 +15,9 @@ public class TerminalManager
     private readonly ILogger _logger;
     private readonly ConcurrentDictionary<string, TerminalSession> _sessions = new();
 
-    public TerminalManager(ILogger logger)
+    public TerminalManager(ILogger? logger = null)
     {
-        _logger = logger;
+        _logger = logger ?? Log.Logger;
     }
 
     /// <summary>
@@ -81,7 +81,13 @@ public class TerminalManager
 /// </summary>
 public class TerminalSession : IDisposable
 {
-    private const byte Iac = 255, Dont = 254, Do = 253, Wont = 252, Will = 251, Sb = 250, Se = 240;
+    private const byte Iac = 255;
+    private const byte Dont = 254;
+    private const byte Do = 253;
+    private const byte Wont = 252;
+    private const byte Will = 251;
+    private const byte Sb = 250;
+    private const byte Se = 240;
 
     private readonly Stream _stream;
     private readonly IDisposable _connection;

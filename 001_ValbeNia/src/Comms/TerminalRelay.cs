@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Serilog;
 using ValbeNia.Core.Interfaces;
 
@@ -30,11 +31,11 @@ public class TerminalRelay
     /// </summary>
     public event EventHandler<string>? StatusChanged;
 
-    public TerminalRelay(CloudClient cloudClient, TerminalManager terminalManager, ILogger logger)
+    public TerminalRelay(CloudClient cloudClient, TerminalManager terminalManager, ILogger? logger = null)
     {
         _cloudClient = cloudClient;
         _terminalManager = terminalManager;
-        _logger = logger;
+        _logger = logger ?? Serilog.Log.Logger;
     }
 
     /// <summary>
@@ -49,7 +50,7 @@ public class TerminalRelay
             if (command.CommandType == "open_terminal" && command.Parameters != null)
                 _ = RunSessionAsync(command.Parameters, _cts.Token);
             else
-                WriteLog($"Command {command.CommandId} ({command.CommandType}) is not handled by the agent");
+                WriteLog("Command {CommandId} ({CommandType}) is not handled by the agent", command.CommandId, command.CommandType);
         }
     }
 
@@ -67,7 +68,7 @@ public class TerminalRelay
         var port = int.TryParse(Get("port"), out var p) ? p : protocol == "telnet" ? 23 : 22;
         var username = Get("username");
 
-        WriteLog($"Session {sessionId}: opening {protocol} to {username}@{host}:{port}");
+        WriteLog("Session {SessionId}: opening {Protocol} to {Username}@{Host}:{Port}", sessionId, protocol, username, host, port);
         StatusChanged?.Invoke(this, $"Connecting to {host}...");
         TerminalSession session;
         try
@@ -76,7 +77,7 @@ public class TerminalRelay
         }
         catch (Exception ex)
         {
-            WriteLog($"Session {sessionId}: could not connect: {ex.Message}");
+            WriteLog("Session {SessionId}: could not connect: {Error}", sessionId, ex.Message);
             ReportStatus();
             if (!cancellationToken.IsCancellationRequested)
                 await _cloudClient.ExchangeTerminalAsync(sessionId, $"Could not connect to {host}:{port}: {ex.Message}\r\n", true, cancellationToken);
@@ -84,7 +85,7 @@ public class TerminalRelay
         }
 
         Interlocked.Increment(ref _activeSessions);
-        WriteLog($"Session {sessionId}: connected");
+        WriteLog("Session {SessionId}: connected", sessionId);
         ReportStatus();
         var reason = "agent stopped";
         try
@@ -112,7 +113,7 @@ public class TerminalRelay
         {
             _terminalManager.Close(sessionId);
             Interlocked.Decrement(ref _activeSessions);
-            WriteLog($"Session {sessionId}: closed ({reason})");
+            WriteLog("Session {SessionId}: closed ({Reason})", sessionId, reason);
             ReportStatus();
         }
     }
@@ -123,9 +124,14 @@ public class TerminalRelay
         StatusChanged?.Invoke(this, active == 0 ? "Idle" : $"{active} session(s) open");
     }
 
-    private void WriteLog(string message)
+    /// <summary>
+    /// Logs the event with its named properties and gives the Terminal tab the same text.
+    /// </summary>
+    private void WriteLog(string template, params object[] values)
     {
-        _logger.Information("Terminal relay: {Message}", message);
-        Log?.Invoke(this, message);
+        _logger.Information("Terminal relay: " + template, values);
+        var index = 0;
+        var format = Regex.Replace(template, @"\{\w+\}", _ => "{" + index++ + "}");
+        Log?.Invoke(this, string.Format(CultureInfo.InvariantCulture, format, values));
     }
 }

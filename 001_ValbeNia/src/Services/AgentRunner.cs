@@ -27,11 +27,11 @@ public class AgentRunner
     /// </summary>
     public event EventHandler<bool>? HeartbeatCompleted;
 
-    public AgentRunner(ConfigurationManager configManager, MonitoringManager monitoringManager, ILogger logger)
+    public AgentRunner(ConfigurationManager configManager, MonitoringManager monitoringManager, ILogger? logger = null)
     {
         _configManager = configManager;
         _monitoringManager = monitoringManager;
-        _logger = logger;
+        _logger = logger ?? Log.Logger;
 
         // Reports and switch-port data reach the portal only while the agent runs.
         _monitoringManager.ReportReady += async (s, report) =>
@@ -42,7 +42,11 @@ public class AgentRunner
         _monitoringManager.SwitchPortDataReady += async (s, batch) =>
         {
             if (CloudClient != null)
+            {
+                batch.SiteId = _configManager.CurrentConfig.SiteId;
+                batch.AgentId = _configManager.CurrentConfig.AgentId;
                 await CloudClient.SendSwitchPortDataAsync(batch);
+            }
         };
     }
 
@@ -66,7 +70,7 @@ public class AgentRunner
         CloudClient = cloudClient;
         TerminalManager = new TerminalManager(_logger);
         TerminalRelay = new TerminalRelay(cloudClient, TerminalManager, _logger);
-        _ = HeartbeatLoopAsync(cloudClient, cancellationToken);
+        _ = HeartbeatLoopAsync(cloudClient, TerminalRelay, cancellationToken);
         if (config.Monitoring.ProbeHealthMonitoring)
             _ = ProbeHealthLoopAsync(cloudClient, cancellationToken);
         return (true, string.Empty);
@@ -95,7 +99,7 @@ public class AgentRunner
         _logger.Information("Configuration applied from portal ({Count} devices)", result.Devices?.Count ?? 0);
     }
 
-    private async Task HeartbeatLoopAsync(CloudClient cloudClient, CancellationToken cancellationToken)
+    private async Task HeartbeatLoopAsync(CloudClient cloudClient, TerminalRelay terminalRelay, CancellationToken cancellationToken)
     {
         var cloud = _configManager.CurrentConfig.Cloud;
         var lastConfigPoll = DateTime.MinValue;
@@ -106,7 +110,7 @@ public class AgentRunner
                 var heartbeat = await cloudClient.SendHeartbeatAsync(cancellationToken);
                 HeartbeatCompleted?.Invoke(this, heartbeat.Success);
                 if (heartbeat.PendingCommands != null)
-                    TerminalRelay!.HandleCommands(heartbeat.PendingCommands);
+                    terminalRelay.HandleCommands(heartbeat.PendingCommands);
 
                 if (heartbeat.Success && (heartbeat.ConfigUpdateAvailable ||
                     (DateTime.UtcNow - lastConfigPoll).TotalSeconds >= cloud.ConfigPollIntervalSeconds))
@@ -125,7 +129,7 @@ public class AgentRunner
         }
         finally
         {
-            TerminalRelay?.Stop();
+            terminalRelay.Stop();
             if (CloudClient == cloudClient)
                 CloudClient = null;
         }

@@ -13,27 +13,31 @@ namespace ValbeNia.Services;
 /// </summary>
 public class AgentService : BackgroundService
 {
+    private readonly ILogger _logger = Log.ForContext<AgentService>();
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var configManager = new ConfigurationManager(Log.Logger);
+        var configManager = new ConfigurationManager(_logger);
         var config = configManager.Load();
         var (isValid, errors) = configManager.Validate();
         if (!isValid)
         {
-            Log.Error("Service cannot start: {Errors}", string.Join("; ", errors));
+            _logger.Error("Service cannot start: {Errors}", string.Join("; ", errors));
             return;
         }
 
-        var monitoringManager = new MonitoringManager(Log.Logger);
-        var configBackupManager = new ConfigBackupManager(Log.Logger) { GetBackupPassphrase = () => configManager.CurrentConfig.BackupPassphrase };
-        var runner = new AgentRunner(configManager, monitoringManager, Log.Logger);
+        var monitoringManager = new MonitoringManager(_logger);
+        var configBackupManager = new ConfigBackupManager(_logger) { GetBackupPassphrase = () => configManager.CurrentConfig.BackupPassphrase };
+        var runner = new AgentRunner(configManager, monitoringManager, _logger);
         var (started, message) = await runner.StartAsync(stoppingToken);
         if (!started)
         {
-            Log.Error("Service could not register with the portal: {Message}", message);
+            _logger.Error("Service could not register with the portal: {Message}", message);
             return;
         }
-        Log.Information("Service agent started (site {SiteId})", configManager.CurrentConfig.SiteId);
+        _logger.Information("Service agent started (site {SiteId})", configManager.CurrentConfig.SiteId);
+        configBackupManager.UploadToPortalAsync = (encryptedData, metadata, ct) =>
+            runner.CloudClient?.UploadConfigBackupAsync(encryptedData, metadata, ct) ?? Task.FromResult(false);
 
         monitoringManager.Start();
         if (config.Snmp.TrapListenerEnabled)
@@ -49,6 +53,6 @@ public class AgentService : BackgroundService
         monitoringManager.StopTrapListener();
         monitoringManager.Stop();
         configBackupManager.Stop();
-        Log.Information("Service agent stopped");
+        _logger.Information("Service agent stopped");
     }
 }

@@ -78,7 +78,8 @@ public class ConfigurationManager
                     var json = File.ReadAllText(_configFilePath);
                     // A file that parses to null (for example the literal "null") keeps the
                     // in-memory defaults without a new AgentId or a save.
-                    var loaded = JsonConvert.DeserializeObject<AgentConfig>(json);
+                    var loaded = JsonConvert.DeserializeObject<AgentConfig>(json,
+                        new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                     
                     if (loaded != null)
                     {

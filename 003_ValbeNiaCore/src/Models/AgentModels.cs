@@ -152,14 +152,12 @@ public enum DeviceType
     Laptop = 3,
     [EnumMember(Value = "switch")]
     Switch = 4,
-    NetworkSwitch = Switch,
     [EnumMember(Value = "router")]
     Router = 5,
     [EnumMember(Value = "firewall")]
     Firewall = 6,
     [EnumMember(Value = "wireless_ap")]
     AccessPoint = 7,
-    WirelessAP = AccessPoint,
     [EnumMember(Value = "printer")]
     Printer = 8,
     [EnumMember(Value = "voip_phone")]

@@ -189,14 +189,11 @@ public enum ConnectedDeviceType
     Switch = 2,
     Router = 3,
     AccessPoint = 4,
-    WifiAp = AccessPoint,
     Phone = 5,
-    VoipPhone = Phone,
     Server = 6,
     Workstation = 7,
     Printer = 8,
     Camera = 9,
-    SecurityCamera = Camera,
     Ups = 10,
     Other = 99
 }

@@ -67,6 +67,9 @@ public class TerminalRelayTests : IDisposable
         await _user.PostAsync(Url(sessionId + "/input"), new StringContent("exit\n"));
 
         await WaitForOutputAsync(sessionId, @"\[session closed\]");
+        // The relay logs the end after its last exchange with the portal.
+        for (var i = 0; i < 50 && !_log.Any(line => line.Contains("device ended the session")); i++)
+            await Task.Delay(100);
         Assert.Contains(_log, line => line.Contains("device ended the session"));
     }
 

@@ -86,56 +86,50 @@ public class CloudClient : ICloudClient
         return (ok ? Read<ConfigUpdateResult>(text) : null) ?? new ConfigUpdateResult();
     }
 
-    public async Task<bool> SendMetricsAsync(MetricsBatch batch, CancellationToken cancellationToken = default)
+    public Task<bool> SendMetricsAsync(MetricsBatch batch, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/metrics", batch, cancellationToken);
-        return ok;
+        return PostAsync("/api/agent/metrics", batch, cancellationToken);
     }
 
-    public async Task<bool> SendAlertsAsync(AlertsBatch batch, CancellationToken cancellationToken = default)
+    public Task<bool> SendAlertsAsync(AlertsBatch batch, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/alerts", batch, cancellationToken);
-        return ok;
+        return PostAsync("/api/agent/alerts", batch, cancellationToken);
     }
 
-    public async Task<bool> SendDiscoveryAsync(DiscoveryBatch batch, CancellationToken cancellationToken = default)
+    public Task<bool> SendDiscoveryAsync(DiscoveryBatch batch, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/discovery", batch, cancellationToken);
-        return ok;
+        return PostAsync("/api/agent/discovery", batch, cancellationToken);
     }
 
     /// <summary>
     /// Sends MonitoringManager's ReportReady report as it is.
     /// </summary>
-    public async Task<bool> SendMonitoringReportAsync(MonitoringReport report, CancellationToken cancellationToken = default)
+    public Task<bool> SendMonitoringReportAsync(MonitoringReport report, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/monitoring", report, cancellationToken);
-        return ok;
+        return PostAsync("/api/agent/monitoring", report, cancellationToken);
     }
 
     /// <summary>
     /// Sends MonitoringManager's SwitchPortDataReady batch.
     /// </summary>
-    public async Task<bool> SendSwitchPortDataAsync(SwitchPortBatch batch, CancellationToken cancellationToken = default)
+    public Task<bool> SendSwitchPortDataAsync(SwitchPortBatch batch, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/switch-ports", batch, cancellationToken);
-        return ok;
+        return PostAsync("/api/agent/switch-ports", batch, cancellationToken);
     }
 
     /// <summary>
     /// Uploads an encrypted configuration backup (base64 in "data") with its metadata; true when
     /// the portal stored it.
     /// </summary>
-    public async Task<bool> UploadConfigBackupAsync(byte[] encryptedData, Dictionary<string, string> metadata, CancellationToken cancellationToken = default)
+    public Task<bool> UploadConfigBackupAsync(byte[] encryptedData, Dictionary<string, string> metadata, CancellationToken cancellationToken = default)
     {
-        var (ok, _) = await SendAsync(HttpMethod.Post, "/api/agent/config-backup", new
+        return PostAsync("/api/agent/config-backup", new
         {
             agent_id = _config.AgentId,
             site_id = _config.SiteId,
             metadata,
             data = Convert.ToBase64String(encryptedData)
         }, cancellationToken);
-        return ok;
     }
 
     /// <summary>
@@ -151,6 +145,15 @@ public class CloudClient : ICloudClient
         if (reply == null)
             return (false, string.Empty, true);
         return (true, (string?)reply["input"] ?? string.Empty, (bool?)reply["closed"] ?? false);
+    }
+
+    /// <summary>
+    /// Posts the body; true when the portal accepted it.
+    /// </summary>
+    private async Task<bool> PostAsync(string path, object body, CancellationToken cancellationToken)
+    {
+        var (ok, _) = await SendAsync(HttpMethod.Post, path, body, cancellationToken);
+        return ok;
     }
 
     /// <summary>

@@ -165,9 +165,10 @@ public class PingDiscovery : INetworkDiscovery
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit(3000);
 
-            // This relies on English-language ping output. Any failure to run ping counts as no
-            // reply.
-            return output.Contains("Reply from") || output.Contains("reply from");
+            // This relies on English-language ping output. Only an echo reply carries "TTL=";
+            // "Reply from ...: Destination host unreachable." does not. Any failure to run ping
+            // counts as no reply.
+            return (output.Contains("Reply from") || output.Contains("reply from")) && output.Contains("TTL=");
         }
         catch
         {

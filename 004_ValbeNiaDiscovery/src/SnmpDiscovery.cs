@@ -78,7 +78,9 @@ public class SnmpDiscovery : INetworkDiscovery
                         snmpResult.PingLatencyMs = host.PingLatencyMs;
                         snmpResult.Hostname = host.Hostname;
                         snmpResult.MacAddress = host.MacAddress;
-                        snmpResult.Vendor = host.Vendor;
+                        // The ping stage's vendor (MAC OUI) wins; without one the SNMP vendor stays.
+                        if (!string.IsNullOrEmpty(host.Vendor))
+                            snmpResult.Vendor = host.Vendor;
                         
                         discovered.Add(snmpResult);
                     }
@@ -399,11 +401,11 @@ public class SnmpDiscovery : INetworkDiscovery
 
                     return null;
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // All v3 failures, including wrong credentials and timeouts, end here
-                    // silently. The outer Error log only sees faults outside this lambda, such as
-                    // a bad address.
+                    // All v3 failures, including wrong credentials and timeouts, end here. The
+                    // outer Error log only sees faults outside this lambda, such as a bad address.
+                    _logger.Warning("SNMPv3 query to {IP} failed: {Error}", ipAddress, ex.Message);
                     return null;
                 }
             }, cancellationToken);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using ValbeNia.Core.Configuration;
 using ValbeNia.Core.Models;
 using ValbeNia.Discovery;
@@ -23,6 +24,35 @@ public class DiscoveryManagerTests
         Assert.All(devices, d => Assert.Equal(DiscoveryMethod.PingSweep, d.DiscoveryMethod));
     }
 
+    [Fact]
+    public async Task HostUnreachableReplyIsNoHost()
+    {
+        // iptables answers pings to 127.78.0.2 with ICMP host unreachable from this machine, which
+        // Windows ping prints as "Reply from ...: Destination host unreachable.". Needs root.
+        const string rule = "OUTPUT -d 127.78.0.2 -p icmp -j REJECT --reject-with icmp-host-unreachable";
+        Iptables("-A " + rule);
+        try
+        {
+            var devices = await NewManager(snmp: false).DiscoverSubnetAsync("127.78.0.0/30");
+
+            Assert.Equal("127.78.0.1", Assert.Single(devices).IpAddress);
+        }
+        finally
+        {
+            Iptables("-D " + rule);
+        }
+    }
+
+    [Fact]
+    public async Task SnmpHostKeepsTheVendorSnmpFound()
+    {
+        var devices = await NewManager().DiscoverSubnetAsync("127.0.0.0/30");
+
+        var host = devices.Single(d => d.IpAddress == "127.0.0.1");
+        Assert.True(host.RespondsToSnmp);
+        Assert.Equal("Linux", host.Vendor);
+    }
+
     [Theory]
     [InlineData("not-a-subnet")]
     [InlineData("127.0.0.0/31")]
@@ -39,5 +69,11 @@ public class DiscoveryManagerTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => NewManager().DiscoverSubnetAsync("127.0.0.0/29", null, cts.Token));
+    }
+
+    private static void Iptables(string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo("iptables", arguments) { UseShellExecute = false })!;
+        process.WaitForExit();
     }
 }

@@ -10,8 +10,8 @@ namespace ValbeNia.Core.Configuration;
 public class ConfigurationManager
 {
     /// <summary>
-    /// The directory holds config.json, its .tmp sibling and the data and queue folders; all paths
-    /// derive from it.
+    /// The directory holds config.json, its .tmp and .bad siblings and the data and queue folders;
+    /// all paths derive from it.
     /// </summary>
     private readonly string _configDirectory;
     private readonly string _configFilePath;
@@ -22,6 +22,10 @@ public class ConfigurationManager
     /// </summary>
     private AgentConfig _config;
     private readonly ILogger _logger;
+    /// <summary>
+    /// Set when Load could not read config.json, so the next Save keeps that file as config.json.bad.
+    /// </summary>
+    private bool _loadFailed;
 
     /// <summary>
     /// Read without taking _configLock, so a caller may see the object just before or after a swap.
@@ -98,9 +102,10 @@ public class ConfigurationManager
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to load configuration, using defaults");
-                // Parse or IO failures leave the file untouched and run on a fresh AgentId that is
-                // never written, so each failed load yields a different id.
+                // Parse or IO failures leave the file untouched and run on a fresh AgentId; the
+                // next Save keeps the unread file as config.json.bad before writing its own.
                 _config = new AgentConfig { AgentId = GenerateAgentId() };
+                _loadFailed = true;
             }
 
             return _config;
@@ -131,14 +136,17 @@ public class ConfigurationManager
                 // Write to temp file first, then rename
                 File.WriteAllText(tempPath, json);
                 
-                // File.Move without overwrite throws if the target exists, hence the delete first.
-                // Between delete and move no config.json exists, and a crash there leaves only the
-                // .tmp file, which Load does not read.
+                // File.Replace swaps the file in one step, so a reader never finds config.json
+                // missing; a file that Load could not read is kept as config.json.bad.
                 if (File.Exists(_configFilePath))
                 {
-                    File.Delete(_configFilePath);
+                    File.Replace(tempPath, _configFilePath, _loadFailed ? _configFilePath + ".bad" : null);
                 }
-                File.Move(tempPath, _configFilePath);
+                else
+                {
+                    File.Move(tempPath, _configFilePath);
+                }
+                _loadFailed = false;
 
                 _logger.Debug("Configuration saved to {Path}", _configFilePath);
                 return true;

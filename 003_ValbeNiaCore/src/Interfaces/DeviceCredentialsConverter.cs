@@ -28,8 +28,9 @@ namespace ValbeNia.Core.Interfaces
 
         public override void WriteJson(JsonWriter writer, DeviceCredentials? value, JsonSerializer serializer)
         {
-            // Writes through the calling serializer, so the reader and writer are not symmetric.
-            serializer.Serialize(writer, value);
+            // Written through a default serializer, as ReadJson reads, so this converter is not
+            // picked again for the same value.
+            JToken.FromObject(value!).WriteTo(writer);
         }
     }
 }

@@ -34,6 +34,9 @@ public class MonitoredDevice
     /// <summary>Time of the last successful ping (UTC)</summary>
     public DateTime? LastSeen { get; set; }
 
+    /// <summary>Time of the last ping, answered or not (UTC)</summary>
+    public DateTime? LastPinged { get; set; }
+
     /// <summary>Round-trip time of the last ping; null when it failed</summary>
     public int? LastPingMs { get; set; }
 

@@ -134,13 +134,14 @@ public class MonitoringManager : IDisposable
         var added = 0;
         foreach (var disc in discovered)
         {
+            // A device already monitored keeps its entry, with its SNMP settings and state.
+            if (GetDeviceByIp(disc.IpAddress) != null)
+                continue;
             var device = MonitoredDevice.FromDiscoveredDevice(disc);
             device.PingIntervalSeconds = DefaultPingIntervalSeconds;
             device.PingTimeoutMs = DefaultPingTimeoutMs;
             device.FailureThreshold = DefaultFailureThreshold;
             AddDevice(device);
-            // This counts every device passed in, including ones that only updated an existing
-            // entry.
             added++;
         }
         _logger.Information("Added {Count} devices from discovery", added);
@@ -440,14 +441,13 @@ public class MonitoringManager : IDisposable
     }
 
     /// <summary>
-    /// LastSeen is set only by a successful ping. A device that keeps failing therefore stays due
-    /// on every loop pass, about once a second, until it answers. A device that has never answered
-    /// is always due.
+    /// Counts from the last ping, answered or not, so a device that keeps failing is pinged once
+    /// per interval too. A device that has never been pinged is always due.
     /// </summary>
     private bool NeedsPing(MonitoredDevice device)
     {
-        if (device.LastSeen == null) return true;
-        var elapsed = (DateTime.UtcNow - device.LastSeen.Value).TotalSeconds;
+        if (device.LastPinged == null) return true;
+        var elapsed = (DateTime.UtcNow - device.LastPinged.Value).TotalSeconds;
         return elapsed >= device.PingIntervalSeconds;
     }
 
@@ -501,6 +501,7 @@ public class MonitoringManager : IDisposable
         }
 
         // Update device stats
+        device.LastPinged = DateTime.UtcNow;
         device.TotalPings++;
         device.LastPingMs = pingMs;
 

@@ -678,8 +678,8 @@ public class SwitchPortCollector
                         // A missing or non-numeric class parses to 0.
                         int.TryParse(deviceClass[medKey].data?.ToString() ?? "0", out var mc);
                         neighbor.RemoteMedDeviceClass = mc;
-                        // Device class 5 on a still unclassified neighbor → Switch
-                        if (mc == 5 && neighbor.RemoteDeviceType == ConnectedDeviceType.Unknown)
+                        // Device class 4 (network connectivity) on a still unclassified neighbor → Switch
+                        if (mc == 4 && neighbor.RemoteDeviceType == ConnectedDeviceType.Unknown)
                             neighbor.RemoteDeviceType = ConnectedDeviceType.Switch;
                     }
 
@@ -1050,8 +1050,8 @@ public class SwitchPortCollector
         var results = new System.Collections.Generic.List<Variable>();
         await Task.Run(() =>
         {
-            // A walk failure is logged and whatever rows were already collected are returned.
-            // Callers cannot tell a partial table from a complete one.
+            // A walk failure is logged and thrown on, so a partial table never passes as a whole
+            // one: the interface walks fail the snapshot, the other steps skip their data.
             try
             {
                 // A max-repetitions value of 10 sets the number of rows per GetBulk. Larger tables
@@ -1062,6 +1062,7 @@ public class SwitchPortCollector
             catch (Exception ex)
             {
                 _logger.Debug("Walk failed for {OID} on {IP}: {Error}", baseOid, endpoint.Address, ex.Message);
+                throw;
             }
         }, ct);
 
@@ -1227,12 +1228,7 @@ public class SwitchPortCollector
                         Messenger.MaxMessageSize,
                         _v3Report);
 
-                    ISnmpMessage response;
-                    try
-                    {
-                        response = request.GetResponse(timeout, endpoint);
-                    }
-                    catch (Lextm.SharpSnmpLib.Messaging.TimeoutException) { break; }
+                    var response = request.GetResponse(timeout, endpoint);
 
                     var respVars = response.Pdu().Variables;
 
@@ -1267,6 +1263,7 @@ public class SwitchPortCollector
             catch (Exception ex)
             {
                 _logger.Debug("V3 Walk failed for {OID} on {IP}: {Error}", baseOid, endpoint.Address, ex.Message);
+                throw;
             }
         }, ct);
 

@@ -44,7 +44,7 @@ public class MonitoringManagerTests : IDisposable
         try
         {
             using var manager = NewEmptyManager();
-            manager.AddDevice(new MonitoredDevice { IpAddress = ip, FailureThreshold = 2, PingTimeoutMs = 200 });
+            manager.AddDevice(new MonitoredDevice { IpAddress = ip, FailureThreshold = 2, PingTimeoutMs = 200, PingIntervalSeconds = 1 });
             var changes = new List<DeviceStatusChange>();
             var offline = new TaskCompletionSource<bool>();
             manager.DeviceStatusChanged += (_, change) =>
@@ -82,6 +82,9 @@ public class MonitoringManagerTests : IDisposable
                 new DiscoveredDevice { IpAddress = "127.0.0.2", RespondsToPing = true }
             });
             id = manager.GetDeviceByIp("127.0.0.1")!.Id;
+            // A later discovery of a monitored device leaves its entry, credentials included.
+            manager.GetDevice(id)!.SnmpV3User = "privuser";
+            manager.AddDevicesFromDiscovery(new[] { new DiscoveredDevice { IpAddress = "127.0.0.1", RespondsToPing = true } });
         }
 
         using var reloaded = new MonitoringManager();
@@ -93,6 +96,7 @@ public class MonitoringManagerTests : IDisposable
         Assert.Equal("valbenia-test", device.SnmpSysName);
         Assert.Equal(DeviceType.Server, device.DeviceType);
         Assert.Equal(30, device.PingIntervalSeconds);
+        Assert.Equal("privuser", device.SnmpV3User);
         Assert.False(reloaded.GetDeviceByIp("127.0.0.2")!.SnmpEnabled);
     }
 

@@ -51,6 +51,9 @@ public class SnmpTests
         device.SnmpV3PrivKey = "privpass123";
         var v3 = await collector.CollectFromDeviceAsync(device);
         Assert.Equal(v2.Ports.Select(p => p.IfDescr), v3!.Ports.Select(p => p.IfDescr));
+
+        // No agent answers on 127.0.0.77: the interface walk times out, so there is no snapshot.
+        Assert.Null(await new SwitchPortCollector(new SnmpSettings { TimeoutMs = 500 }).CollectAsync("127.0.0.77", "public"));
     }
 
     [Theory]

@@ -14,6 +14,9 @@ public class BackupTarget
     public string Password { get; set; } = string.Empty;
     public string? EnablePassword { get; set; }
 
+    /// <summary>SHA-256 fingerprint of the device's SSH host key, kept from the first connection.</summary>
+    public string? HostKeyFingerprint { get; set; }
+
     /// <summary>Hostname, taken from the device's configuration when it names one.</summary>
     public string? Hostname { get; set; }
 

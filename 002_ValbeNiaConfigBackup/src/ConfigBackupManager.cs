@@ -110,7 +110,7 @@ public class ConfigBackupManager
             using (var client = new SshDeviceClient(target, profile, _logger))
             {
                 if (!await client.ConnectAsync(cancellationToken))
-                    throw new InvalidOperationException($"SSH connection to {target.IpAddress}:{target.Port} failed (login refused or host unreachable)");
+                    throw new InvalidOperationException($"SSH connection to {target.IpAddress}:{target.Port} failed (login refused, host unreachable or host key changed)");
                 await client.EnterEnableModeAsync(cancellationToken);
                 await client.DisablePagingAsync(cancellationToken);
                 output = await client.GetRunningConfigAsync(cancellationToken);

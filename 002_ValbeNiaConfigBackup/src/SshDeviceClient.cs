@@ -49,6 +49,16 @@ public class SshDeviceClient : IDisposable
             };
 
             _sshClient = new SshClient(connectionInfo);
+            // The first connection keeps the host key's fingerprint on the target; a later key that
+            // differs is not trusted, so the credentials never reach another host.
+            _sshClient.HostKeyReceived += (sender, e) =>
+            {
+                _target.HostKeyFingerprint ??= e.FingerPrintSHA256;
+                e.CanTrust = e.FingerPrintSHA256 == _target.HostKeyFingerprint;
+                if (!e.CanTrust)
+                    _logger.Warning("Host key of {IP} has changed ({Fingerprint}); not connecting",
+                        _target.IpAddress, e.FingerPrintSHA256);
+            };
             
             // Run connection in task to support cancellation
             await Task.Run(() => _sshClient.Connect(), cancellationToken);
@@ -233,6 +243,8 @@ public class SshDeviceClient : IDisposable
                     var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                     output.Append(chunk);
                     lastDataReceived = DateTime.Now;
+                    // The wait counts from the last data, so output that keeps coming is read to its end.
+                    timeout = lastDataReceived.AddSeconds(timeoutSeconds);
                 }
             }
             else
@@ -243,7 +255,8 @@ public class SshDeviceClient : IDisposable
                 if (timeSinceLastData > quietPeriodMs && output.Length > 0)
                 {
                     var currentOutput = output.ToString();
-                    if (regex.IsMatch(StripAnsiEscapes(currentOutput)))
+                    // Only the last line can be the prompt; an earlier line that ends like one is output.
+                    if (regex.IsMatch(StripAnsiEscapes(currentOutput).Split('\n').Last()))
                     {
                         return currentOutput;
                     }
@@ -319,8 +332,8 @@ public class SshDeviceClient : IDisposable
                 continue;
             }
 
-            // Skip the prompt at the end
-            if (Regex.IsMatch(line.TrimStart(), _profile.CommandPrompt))
+            // Skip the prompt at the end; an earlier line that ends like a prompt is configuration.
+            if (i == lines.Length - 1 && Regex.IsMatch(line.TrimStart(), _profile.CommandPrompt))
                 continue;
 
             // NOTE: Do NOT strip ! markers or end lines - they're legitimate Cisco config output!

@@ -15,7 +15,11 @@ public class ConfigBackupManagerTests : IDisposable
 {
     private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "valbenia-backup-" + Guid.NewGuid().ToString("N"));
 
-    public void Dispose() => Directory.Delete(_dataDir, true);
+    public void Dispose()
+    {
+        if (Directory.Exists(_dataDir))
+            Directory.Delete(_dataDir, true);
+    }
 
     private static BackupTarget LinuxTarget(string password = "ValbeTest1!", BackupStorageLocation storage = BackupStorageLocation.Local,
         BackupScheduleType schedule = BackupScheduleType.Daily, int port = 22) => new()
@@ -54,6 +58,32 @@ public class ConfigBackupManagerTests : IDisposable
         Assert.Contains("SSH connection", backup.ErrorMessage);
         Assert.False(Directory.Exists(Path.Combine(_dataDir, "backups")));
         Assert.Equal(BackupStatus.Failed, target.LastStatus);
+    }
+
+    [Fact]
+    public async Task AHostKeyOtherThanTheFirstOne_IsRefused()
+    {
+        var manager = new ConfigBackupManager(null, _dataDir);
+        var target = LinuxTarget();
+        await manager.BackupNowAsync(target);
+        Assert.NotNull(target.HostKeyFingerprint);
+
+        target.HostKeyFingerprint = "a key this host does not have";
+        var backup = await manager.BackupNowAsync(target);
+
+        Assert.Equal(BackupStatus.Failed, backup.Status);
+        Assert.Contains("host key changed", backup.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task OutputLongerThanTheCommandTimeout_IsReadToItsEnd_WithLinesThatEndLikeAPrompt()
+    {
+        using var client = new SshDeviceClient(LinuxTarget(), DeviceProfiles.Get("generic_linux")!) { CommandTimeoutSeconds = 2 };
+        Assert.True(await client.ConnectAsync());
+
+        var output = await client.ExecuteCommandAsync("for i in 1 2 3 4; do printf 'part%s #\\nnext\\n' $i; sleep 1; done");
+
+        Assert.Equal(Enumerable.Range(1, 4).SelectMany(i => new[] { $"part{i} #", "next" }), output.Split('\n').Select(l => l.Trim('\r')));
     }
 
     [Fact]

@@ -118,7 +118,7 @@ public class MonitoringManager : IDisposable
             device.SuccessfulPings = existing.SuccessfulPings;
         }
 
-        // Saves after every add; AddDevicesFromDiscovery therefore writes the file once per
+        // Saves after every add; AddDevicesFromDiscovery therefore writes the file once per new
         // device.
         _devices[device.Id] = device;
         SaveDevices();

@@ -228,12 +228,12 @@ public class SshDeviceClient : IDisposable
 
         var output = new StringBuilder();
         var regex = new Regex(pattern, RegexOptions.Multiline);
-        var timeout = DateTime.Now.AddSeconds(timeoutSeconds);
         var buffer = new byte[16384];  // Larger buffer for config chunks
         var lastDataReceived = DateTime.Now;
         const int quietPeriodMs = 200;
 
-        while (DateTime.Now < timeout && !cancellationToken.IsCancellationRequested)
+        // The wait counts from the last data, so output that keeps coming is read to its end.
+        while (DateTime.Now < lastDataReceived.AddSeconds(timeoutSeconds) && !cancellationToken.IsCancellationRequested)
         {
             if (_shellStream.DataAvailable)
             {
@@ -243,8 +243,6 @@ public class SshDeviceClient : IDisposable
                     var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                     output.Append(chunk);
                     lastDataReceived = DateTime.Now;
-                    // The wait counts from the last data, so output that keeps coming is read to its end.
-                    timeout = lastDataReceived.AddSeconds(timeoutSeconds);
                 }
             }
             else

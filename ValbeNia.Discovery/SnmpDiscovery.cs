@@ -145,14 +145,12 @@ public class SnmpDiscovery : INetworkDiscovery
                             new(OidSysName)
                         };
 
-                        var result = Messenger.Get(
+                        return Messenger.Get(
                             VersionCode.V2,
                             endpoint,
                             new OctetString(community),
                             variables,
                             timeout);
-
-                        return result;
                     }
                     catch
                     {

@@ -195,9 +195,7 @@ public class SshDeviceClient : IDisposable
             var output = await WaitForPromptAsync(_profile.CommandPrompt, cancellationToken);
             
             // Clean up output
-            output = CleanOutput(output, command);
-            
-            return output;
+            return CleanOutput(output, command);
         }
         catch (Exception ex)
         {

@@ -74,10 +74,7 @@ public class DiscoveredDevice
 
     /// <summary>Discovery method that found this device</summary>
     [JsonIgnore]
-    public DiscoveryMethod DiscoveryMethods { get; set; }
-
-    [JsonIgnore]
-    public DiscoveryMethod DiscoveryMethod { get => DiscoveryMethods; set => DiscoveryMethods = value; }
+    public DiscoveryMethod DiscoveryMethod { get; set; }
 
     /// <summary>Timestamp of discovery</summary>
     [JsonProperty("discovered_at")]

@@ -67,7 +67,7 @@ public partial class MainForm
                 lvDiscoveredDevices.Items.Add(new ListViewItem(new[]
                 {
                     device.IpAddress,
-                    device.SysName ?? device.Hostname ?? "",
+                    device.SnmpSysName ?? device.Hostname ?? "",
                     device.Vendor ?? "",
                     device.DeviceType.ToString(),
                     device.RespondsToSnmp ? "Yes" : "No"

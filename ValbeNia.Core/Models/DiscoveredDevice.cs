@@ -25,11 +25,7 @@ public class DiscoveredDevice
 
     /// <summary>Device type hint from discovery method</summary>
     [JsonProperty("device_type_hint")]
-    public DeviceType DeviceTypeHint { get; set; } = DeviceType.Unknown;
-
-    /// <summary>Device type as discovery names it (same value as DeviceTypeHint)</summary>
-    [JsonIgnore]
-    public DeviceType DeviceType { get => DeviceTypeHint; set => DeviceTypeHint = value; }
+    public DeviceType DeviceType { get; set; } = DeviceType.Unknown;
 
     /// <summary>Whether the device answered a ping</summary>
     [JsonProperty("responds_to_ping")]
@@ -49,24 +45,15 @@ public class DiscoveredDevice
 
     /// <summary>System description from SNMP</summary>
     [JsonProperty("sys_descr")]
-    public string? SysDescr { get; set; }
-
-    [JsonIgnore]
-    public string? SnmpSysDescr { get => SysDescr; set => SysDescr = value; }
+    public string? SnmpSysDescr { get; set; }
 
     /// <summary>sysObjectID from SNMP</summary>
     [JsonProperty("sys_object_id")]
-    public string? SysObjectId { get; set; }
-
-    [JsonIgnore]
-    public string? SnmpSysObjectId { get => SysObjectId; set => SysObjectId = value; }
+    public string? SnmpSysObjectId { get; set; }
 
     /// <summary>System name from SNMP</summary>
     [JsonProperty("sys_name")]
-    public string? SysName { get; set; }
-
-    [JsonIgnore]
-    public string? SnmpSysName { get => SysName; set => SysName = value; }
+    public string? SnmpSysName { get; set; }
 
     /// <summary>Raw response data from discovery</summary>
     [JsonProperty("raw_data")]
@@ -83,7 +70,7 @@ public class DiscoveredDevice
     /// <summary>
     /// Returns true if this discovery has SNMP information
     /// </summary>
-    public bool HasSnmpInfo => !string.IsNullOrEmpty(SysDescr) || !string.IsNullOrEmpty(SysObjectId);
+    public bool HasSnmpInfo => !string.IsNullOrEmpty(SnmpSysDescr) || !string.IsNullOrEmpty(SnmpSysObjectId);
 }
 
 /// <summary>

@@ -263,7 +263,7 @@ public partial class MainForm
 
         mnuDeviceContext = new ContextMenuStrip();
         var mnuTestSnmp = new ToolStripMenuItem("Test SNMP");
-        mnuTestSnmp.Click += btnTestSnmp_Click;
+        mnuTestSnmp.Click += MnuTestSnmp_Click;
         mnuDeviceContext.Items.Add(mnuTestSnmp);
         var mnuScanPorts = new ToolStripMenuItem("Scan Ports Now");
         mnuScanPorts.Click += MnuScanPortsNow_Click;

@@ -10,7 +10,7 @@ public partial class MainForm : Form
     /// The handler is async void, so any exception would be lost to the UI thread. The outer catch
     /// turns every failure into a log line and a message box.
     /// </summary>
-    private async void btnTestSnmp_Click(object? sender, EventArgs e)
+    private async void MnuTestSnmp_Click(object? sender, EventArgs e)
     {
         if (lvMonitoredDevices.SelectedItems.Count == 0)
         {

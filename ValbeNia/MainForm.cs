@@ -202,7 +202,7 @@ public partial class MainForm : Form
                     _monitoringManager.StartTrapListener(snmpSettings?.TrapListenerPort ?? 162);
                     // StartTrapListener gives no result; the first item of GetTrapStats is read
                     // back to tell whether the listener actually bound the port.
-                    if (_monitoringManager.GetTrapStats().Item1)
+                    if (_monitoringManager.GetTrapStats().isRunning)
                     {
                         LogMessage($"SNMP trap listener started on UDP port {snmpSettings?.TrapListenerPort ?? 162}");
                         TrapLog($"Trap listener started on UDP port {snmpSettings?.TrapListenerPort ?? 162}");

@@ -19,11 +19,7 @@ namespace ValbeNia
         /// </summary>
         public void Emit(LogEvent logEvent)
         {
-            // Build the final string (the message portion).
-            string logLine = logEvent.RenderMessage();
-
-            // Delegate to the form.
-            _form.LogMessage(logLine);
+            _form.LogMessage(logEvent.RenderMessage());
         }
     }
 }

@@ -1,8 +1,8 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Net.Http; using System.Reflection; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms; using ValbeNia.Core; using ValbeNia.Core.Interfaces; using ValbeNia.Core.Models; using ValbeNia.Comms; using ValbeNia.Discovery; using ValbeNia.Monitors; using ValbeNia.ConfigBackup;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Serilog;
+using ValbeNia.Core.Interfaces;
+using ValbeNia.Discovery;
+
 namespace ValbeNia;
 public partial class MainForm : Form
 {

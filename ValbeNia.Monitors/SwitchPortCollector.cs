@@ -473,12 +473,12 @@ public class SwitchPortCollector
     // ── LLDP ───────────────────────────────────────────────────────
 
     /// <summary>
-    /// Parse an LLDP OID to extract the numeric chassis-id index.
+    /// Parse an LLDP OID to extract the numeric local port index.
     /// LLDP table OIDs have composite indices: baseOid.{timeMark}.{localPort}.{remIndex}.
     /// We use only the last 2 components as our dictionary key so all sub-table entries
     /// for the same remote device are grouped together regardless of timeMark.
     /// </summary>
-    private static (int chassisIdIndex, string key)? ParseLldpIndex(string fullOid, string baseOid)
+    private static (int localPortIndex, string key)? ParseLldpIndex(string fullOid, string baseOid)
     {
         // Entries outside this branch, and suffixes with fewer than three components, are ignored
         // rather than misparsed.
@@ -487,10 +487,10 @@ public class SwitchPortCollector
         if (suffix.Length < 3) return null;
         // The second component (local port) is returned as the port index. A non-numeric local
         // port drops the row.
-        if (!int.TryParse(suffix[1], out var chassisIdIndex)) return null;
+        if (!int.TryParse(suffix[1], out var localPortIndex)) return null;
         // Use last 2 components (localPort.remIndex) as the cross-table key
         var key = $"{suffix[1]}.{suffix[2]}";
-        return (chassisIdIndex, key);
+        return (localPortIndex, key);
     }
 
     /// <summary>
@@ -505,7 +505,7 @@ public class SwitchPortCollector
         {
             var parsed = ParseLldpIndex(v.Id.ToString(), baseOid);
             if (parsed.HasValue)
-                result[parsed.Value.key] = (parsed.Value.chassisIdIndex, v.Data);
+                result[parsed.Value.key] = (parsed.Value.localPortIndex, v.Data);
         }
         return result;
     }

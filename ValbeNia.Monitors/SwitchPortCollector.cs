@@ -560,17 +560,17 @@ public class SwitchPortCollector
                     var subData = chassisIdSubtypes[key].data;
                     if (subData != null) int.TryParse(subData.ToString(), out chassisIdSub);
                 }
-                var chassisIdStr = chassisIds.ContainsKey(key) ? chassisIds[key].data : null;
+                var chassisIdData = chassisIds.ContainsKey(key) ? chassisIds[key].data : null;
 
                 // Parse chassis ID: MAC binary (subtype 4), name, or agent circuit ID
                 string chassisMac = "";
-                string chassisName_lldp = "";
+                string chassisName = "";
                 // Both branches use FormatLldpMac. A 6-byte or binary chassis ID is shown as hex
                 // even when the subtype is not 4. Only ChassisIdIsMac reflects the subtype.
                 if (chassisIdSub == 4) // macAddress subtype
-                    chassisMac = FormatLldpMac(chassisIdStr);
+                    chassisMac = FormatLldpMac(chassisIdData);
                 else
-                    chassisName_lldp = FormatLldpMac(chassisIdStr);
+                    chassisName = FormatLldpMac(chassisIdData);
 
                 var portIdStr   = portIds.ContainsKey(key) ? FormatLldpField(portIds[key].data) : "";
                 var portDescStr = portDescs.ContainsKey(key) ? portDescs[key].data?.ToString() ?? "" : "";
@@ -580,7 +580,7 @@ public class SwitchPortCollector
                 {
                     LocalPortIndex     = localPortNum,
                     RemoteSysName      = sysNameStr,
-                    RemoteChassisId    = !string.IsNullOrEmpty(chassisMac) ? chassisMac : chassisName_lldp,
+                    RemoteChassisId    = !string.IsNullOrEmpty(chassisMac) ? chassisMac : chassisName,
                     RemotePortId       = portIdStr,
                     RemotePortDesc     = portDescStr,
                     RemoteSysDesc      = sysDescStr,

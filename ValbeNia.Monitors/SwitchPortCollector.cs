@@ -446,10 +446,10 @@ public class SwitchPortCollector
                         _ => PoeStatus.Disabled
                     };
 
-                    var posterClass = GetIntValue(powerClass, index);
+                    var classValue = GetIntValue(powerClass, index);
                     // The agent's class value is one above the PoE class number: 1 is Class 0, up
                     // to 5 for Class 4. Anything else, including a missing value, is "Unknown".
-                    port.PoePowerClass = posterClass switch
+                    port.PoePowerClass = classValue switch
                     {
                         1 => "Class 0 (0.44-12.95W)",
                         2 => "Class 1 (0.44-3.84W)",

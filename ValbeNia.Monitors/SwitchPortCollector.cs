@@ -898,14 +898,14 @@ public class SwitchPortCollector
                 // Convert 6 decimal octets to MAC string "XX:XX:XX:XX:XX:XX"
                 var mac = string.Join(":", octets.Select(o => int.TryParse(o, out var b) ? b.ToString("X2") : "00"));
 
-                if (!int.TryParse(v.Data.ToString(), out var bridgePort2)) continue;
+                if (!int.TryParse(v.Data.ToString(), out var bridgePort)) continue;
                 // FDB entries whose bridge port has no ifIndex mapping are dropped and never
                 // counted.
-                if (!bridgeToIfIndex.TryGetValue(bridgePort2, out var ifIndex2)) continue;
+                if (!bridgeToIfIndex.TryGetValue(bridgePort, out var ifIndex)) continue;
 
-                if (!macPerPort.ContainsKey(ifIndex2))
-                    macPerPort[ifIndex2] = new List<string>();
-                macPerPort[ifIndex2].Add(mac);
+                if (!macPerPort.ContainsKey(ifIndex))
+                    macPerPort[ifIndex] = new List<string>();
+                macPerPort[ifIndex].Add(mac);
             }
 
             // Match MACs to ports by ifIndex and classify

@@ -314,13 +314,13 @@ public static class SwitchModelDatabase
         var count = 0;
 
         // Try common port count tokens
-        var evenMatch = System.Text.RegularExpressions.Regex.Match(combined, @"(\d+)G\b");
+        var gigabitMatch = System.Text.RegularExpressions.Regex.Match(combined, @"(\d+)G\b");
         // With no G token, only the SFP number (if any) contributes.
-        if (evenMatch.Success)
+        if (gigabitMatch.Success)
         {
             // The regex guarantees only digits here. A digit run too long for an int makes
             // int.Parse throw an OverflowException, which is not caught in this method.
-            count += int.Parse(evenMatch.Groups[1].Value);
+            count += int.Parse(gigabitMatch.Groups[1].Value);
         }
 
         // This match is independent of the G match and may read a number that the G match already

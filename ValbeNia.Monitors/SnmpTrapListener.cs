@@ -406,13 +406,12 @@ public class SnmpTrapListener : IDisposable
         if (enterprise.Contains("11.2.3"))
         {
             // HPE v1 link events use specific=1 (up) or specific=2 (down)
-            var desc = specific switch
+            return specific switch
             {
                 1 => FormatV1LinkTrap("Link UP", variables),
                 2 => FormatV1LinkTrap("Link DOWN", variables),
                 _ => $"HPE link event (specific={specific})"
             };
-            return desc;
         }
         return $"Enterprise ({enterprise}) specific={specific} ({variables.Count} varbinds)";
     }

@@ -1,15 +1,4 @@
-using Microsoft.Extensions.Logging;
-using Serilog;
-using Serilog.Events;
 using ValbeNia.Core.Configuration;
-using ValbeNia.Core.Models;
-using ValbeNia.Comms;
-using IOPath = System.IO.Path;
-using ValbeNia.Monitors;
-using ValbeNia.Services;
-using System.Security.Cryptography;
-using System.ServiceProcess;
-using System.Drawing.Drawing2D;
 using ValbeNia.Discovery;
 
 namespace ValbeNia;
